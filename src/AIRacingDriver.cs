@@ -4,7 +4,7 @@ using UnityEngine;
 /// Requires a Rigidbody for speed readings and the car controller for inputs.
 /// </summary>
 [RequireComponent(typeof(Rigidbody))]
-[RequireComponent(typeof(PrometeoCarController))]
+[RequireComponent(typeof(PrometeoCarController_Realistic_final_v2))]
 public class AIRacingDriver : MonoBehaviour
 {
     [Header("Track")]
@@ -35,7 +35,7 @@ public class AIRacingDriver : MonoBehaviour
     public bool showDebug = true;
 
     Rigidbody rb;
-    PrometeoCarController car;
+    PrometeoCarController_Realistic_final_v2 car;
 
     int currentIndex;
     float currentSteering;
@@ -47,7 +47,7 @@ public class AIRacingDriver : MonoBehaviour
     private void Awake()
     {
         rb = GetComponent<Rigidbody>();
-        car = GetComponent<PrometeoCarController>();
+        car = GetComponent<PrometeoCarController_Realistic_final_v2>();
 
         // Set again in OnEnable, because Awake runs only once but the component can be re-enabled.
         car.aiControlled = true;
