@@ -1,5 +1,7 @@
-// The start: what the Unity player does. It starts the engine stand-in for the game's scripts and
-// loads the first scene.
+// The start: what the Unity player does. It starts the engine stand-in for the game's scripts,
+// loads the first scene (SampleScene unless one is named) and reads commands from standard input
+// until `quit`, the end of input or the game quits.
+using System;
 using StandIn;
 
 namespace GarleZa.Play
@@ -9,7 +11,10 @@ namespace GarleZa.Play
         public static void Main(string[] args)
         {
             Host.Echo = true;
-            Host.Start(typeof(GarleZaPreRaceMenu).Assembly, args.Length > 0 ? args[0] : "SampleScene");
+            Game.Boot(args.Length > 0 ? args[0] : "SampleScene");
+            string line;
+            while (!Host.QuitRequested && (line = Console.ReadLine()) != null && line.Trim() != "quit")
+                Commands.Run(line);
         }
     }
 }

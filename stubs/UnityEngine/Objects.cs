@@ -155,6 +155,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => !((Component)(object)c).destroyed);
 
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();

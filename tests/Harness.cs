@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using System.Linq;
+using GarleZa.Play;
+using StandIn;
+using UnityEngine;
+
+// Loads play's scenes on a fresh engine and drives them the way play's commands do.
+static class Harness
+{
+    public static string PrefsPath;
+
+    public static void Boot(string scene = "SampleScene", bool keepPrefs = false)
+    {
+        string prefs = keepPrefs ? PrefsPath : Path.Combine(Path.GetTempPath(), "garleza-" + Guid.NewGuid().ToString("N") + ".json");
+        Host.Reset();
+        Host.PlayerPrefsPath = PrefsPath = prefs;
+        Game.Boot(scene);
+    }
+
+    public static void Do(params string[] commands)
+    {
+        foreach (string command in commands)
+            Commands.Run(command);
+    }
+
+    // Clicks Start and runs until the flag has released the race.
+    public static void StartRace()
+    {
+        Do("click Start Button");
+        Host.Step(140);
+    }
+
+    public static GameObject Object(string name) =>
+        Resources.FindObjectsOfTypeAll<Transform>().Select(t => t.gameObject).First(g => g.name == name);
+
+    public static T Get<T>(string name) where T : Component => Object(name).GetComponent<T>();
+
+    public static bool Logged(string line) => Host.Log.Contains(line);
+}
