@@ -17,8 +17,7 @@ namespace GarleZa.Play
     {
         public static UniversalRendererData RendererData { get; private set; }
 
-        // What the project settings and build settings hold, then the first scene and its first
-        // frame, which is on screen before any input can come.
+        // What the project settings and build settings hold, then the first scene.
         public static void Boot(string firstScene)
         {
             var asset = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
@@ -29,7 +28,6 @@ namespace GarleZa.Play
             Host.RegisterScene("SampleScene", Scenes.SampleScene);
             Host.RegisterScene("MainMenu", Scenes.MainMenu);
             Host.Start(typeof(GarleZaPreRaceMenu).Assembly, firstScene);
-            Host.Step();
         }
     }
 
@@ -62,8 +60,8 @@ namespace GarleZa.Play
             Kerb("Kerb Corner East", nurb, new Vector3(HalfStraight + Radius + 6f, 0.075f, 0f), new Vector3(2f, 0.15f, 12f), "nur_inf08_d_tga1.0_red");
             Kerb("Kerb Corner West", nurb, new Vector3(-HalfStraight - Radius - 6f, 0.075f, 0f), new Vector3(2f, 0.15f, 12f), "nur_inf08_d_tga1.0_red");
             Make("Pit Wall", nurb, new Vector3(0f, 0.5f, -75f)).AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material("concrete_wall") };
-            GameObject gravel = Make("Gravel Trap", track, new Vector3(30f, -0.47f, -62.75f));
-            gravel.AddComponent<BoxCollider>().size = new Vector3(20f, 1f, 3.5f);
+            GameObject gravel = Make("Gravel Trap", track, new Vector3(-30f, -0.47f, -62.75f));
+            gravel.AddComponent<BoxCollider>().size = new Vector3(30f, 1f, 3.5f);
 
             // ---- the menus; the pause menu comes before the pre-race menu ----
             Transform pauseCanvas = Canvas("Pause Canvas");
@@ -259,32 +257,38 @@ namespace GarleZa.Play
             go.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             go.AddComponent<Rigidbody>().mass = 1200f;
             BoxCollider chassis = go.AddComponent<BoxCollider>();
-            chassis.center = new Vector3(0f, -0.15f, 0f);
+            chassis.center = new Vector3(0f, -0.13f, 0f);
             chassis.size = new Vector3(1.8f, 1.1f, 4f);
             Transform body = Make("Body", go.transform).transform;
             Mesh(body.gameObject, new Vector3(1.7f, 0.9f, 4f));
             var controller = go.AddComponent<PrometeoCarController_Realistic_final_v2>();
+            controller.bodyMassCenter = new Vector3(0f, -0.3f, 0f);
             controller.frontLeftMesh = Wheel("Wheel FL", go.transform, new Vector3(-0.81f, -0.44f, 1.28f));
             controller.frontRightMesh = Wheel("Wheel FR", go.transform, new Vector3(0.81f, -0.44f, 1.28f));
             controller.rearLeftMesh = Wheel("Wheel RL", go.transform, new Vector3(-0.81f, -0.44f, -1.28f));
             controller.rearRightMesh = Wheel("Wheel RR", go.transform, new Vector3(0.81f, -0.44f, -1.28f));
-            controller.useSounds = true;
-            controller.carEngineSound = Sound("Engine Sound", go.transform, "engine_loop");
+            AudioSource engine = Sound("Engine Sound", go.transform, "engine_loop");
             if (!player)
+            {
+                // An AI car's engine loop plays by itself; the AI sound manager sets its volume.
+                engine.playOnAwake = engine.loop = true;
                 return controller;
+            }
+            controller.useSounds = true;
+            controller.carEngineSound = engine;
             controller.tireScreechSound = Sound("Tire Screech Sound", go.transform, "tire_screech");
             controller.countdownAudioSource = Sound("Countdown Sound", go.transform, null);
             controller.countdownBeepSound = Clip("countdown_beep");
             controller.countdownStartSound = Clip("countdown_start");
             controller.exhaustBackfireClip = Clip("exhaust_backfire");
             controller.useEffects = true;
-            controller.RLWParticleSystem = Make("Rear Left Smoke", go.transform, new Vector3(-0.81f, -0.78f, -1.28f)).AddComponent<ParticleSystem>();
-            controller.RRWParticleSystem = Make("Rear Right Smoke", go.transform, new Vector3(0.81f, -0.78f, -1.28f)).AddComponent<ParticleSystem>();
-            controller.RLWTireSkid = Make("Rear Left Skid", go.transform, new Vector3(-0.81f, -0.78f, -1.28f)).AddComponent<TrailRenderer>();
-            controller.RRWTireSkid = Make("Rear Right Skid", go.transform, new Vector3(0.81f, -0.78f, -1.28f)).AddComponent<TrailRenderer>();
+            controller.RLWParticleSystem = Make("Rear Left Smoke", go.transform, go.transform.TransformPoint(new Vector3(-0.81f, -0.78f, -1.28f))).AddComponent<ParticleSystem>();
+            controller.RRWParticleSystem = Make("Rear Right Smoke", go.transform, go.transform.TransformPoint(new Vector3(0.81f, -0.78f, -1.28f))).AddComponent<ParticleSystem>();
+            controller.RLWTireSkid = Make("Rear Left Skid", go.transform, go.transform.TransformPoint(new Vector3(-0.81f, -0.78f, -1.28f))).AddComponent<TrailRenderer>();
+            controller.RRWTireSkid = Make("Rear Right Skid", go.transform, go.transform.TransformPoint(new Vector3(0.81f, -0.78f, -1.28f))).AddComponent<TrailRenderer>();
             controller.headlightPlaceholder = Lamps("Headlights", go.transform, 2f);
             controller.rearLightPlaceholder = Lamps("Rear Lights", go.transform, -2f);
-            controller.steeringWheel = Make("Steering Wheel", go.transform, new Vector3(-0.35f, 0.35f, 0.3f)).transform;
+            controller.steeringWheel = Make("Steering Wheel", go.transform, go.transform.TransformPoint(new Vector3(-0.35f, 0.35f, 0.3f))).transform;
             Mesh(controller.steeringWheel.gameObject, new Vector3(0.38f, 0.38f, 0.05f));
             return controller;
         }
@@ -301,8 +305,6 @@ namespace GarleZa.Play
         static void GeneratedWheelColliders(Transform car)
         {
             Transform parent = Make("WheelColliders", car).transform;
-            parent.localPosition = Vector3.zero;
-            parent.localRotation = Quaternion.identity;
             foreach (string corner in new[] { "FL", "FR", "RL", "RR" })
             {
                 Transform wheel = car.Find("Wheel " + corner);
@@ -373,11 +375,13 @@ namespace GarleZa.Play
 
         // ---- small builders ----
 
-        static GameObject Make(string name, Transform parent = null, Vector3 position = default)
+        // At the parent's origin unless a world position is given.
+        static GameObject Make(string name, Transform parent = null, Vector3? position = null)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
-            go.transform.position = position;
+            if (position.HasValue)
+                go.transform.position = position.Value;
             return go;
         }
 

@@ -10,12 +10,15 @@ static class Harness
 {
     public static string PrefsPath;
 
-    public static void Boot(string scene = "SampleScene", bool keepPrefs = false)
+    // The scene's objects are awake when `beforeFirstFrame` runs; nothing has started yet.
+    public static void Boot(string scene = "SampleScene", bool keepPrefs = false, Action beforeFirstFrame = null)
     {
         string prefs = keepPrefs ? PrefsPath : Path.Combine(Path.GetTempPath(), "garleza-" + Guid.NewGuid().ToString("N") + ".json");
         Host.Reset();
         Host.PlayerPrefsPath = PrefsPath = prefs;
         Game.Boot(scene);
+        beforeFirstFrame?.Invoke();
+        Host.Step();
     }
 
     public static void Do(params string[] commands)
