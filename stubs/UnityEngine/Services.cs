@@ -201,7 +201,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             shadows = ShadowQuality.All;
-            lodBias = 2f;
+            lodBias = 1f;
             maximumLODLevel = 0;
             vSyncCount = 1;
             streamingMipmapsActive = false;
