@@ -2,6 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
+#if UNITY_EDITOR
+using UnityEditor;
+#endif
+
 /// <summary>
 /// Records the player's path over one lap and renders it as a white outline on a transparent square
 /// texture.
@@ -321,9 +325,38 @@ public class TrackMapGenerator : MonoBehaviour
 
         Destroy(texture);
 
+#if UNITY_EDITOR
+        // The folder and the image are written to disk directly; Refresh imports them before the
+        // data asset is created beside them.
+        System.IO.Directory.CreateDirectory(outputFolder);
+
+        string mapPath = outputFolder + "/" + mapFileName;
+        System.IO.File.WriteAllBytes(mapPath, png);
+        AssetDatabase.Refresh();
+
+        TrackMapData data = ScriptableObject.CreateInstance<TrackMapData>();
+        data.minX = minX;
+        data.maxX = maxX;
+        data.minZ = minZ;
+        data.maxZ = maxZ;
+        data.mapResolution = mapResolution;
+        data.mapPadding = mapPadding;
+        data.recordedPoints = recordedPoints.ToArray();
+
+        string dataPath = outputFolder + "/" + dataFileName;
+        AssetDatabase.CreateAsset(data, dataPath);
+        AssetDatabase.SaveAssets();
+
+        Debug.Log(
+            "TRACK MAP SAVED!\n" +
+            "Map: " + mapPath + "\n" +
+            "Data: " + dataPath
+        );
+#else
         Debug.LogWarning(
             "Map generation requires the Unity Editor."
         );
+#endif
     }
 
     private void Calculate2DBounds()

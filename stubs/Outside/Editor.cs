@@ -21,7 +21,7 @@ namespace UnityEditor
         {
             var fields = asset.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
                 .ToDictionary(f => f.Name, f => f.GetValue(asset));
-            File.WriteAllText(path, JsonSerializer.Serialize(fields, new JsonSerializerOptions { IncludeFields = true, WriteIndented = true }));
+            File.WriteAllText(path, JsonSerializer.Serialize(fields, new JsonSerializerOptions { IncludeFields = true, IgnoreReadOnlyProperties = true, WriteIndented = true }));
         }
 
         public static void SaveAssets() { }
