@@ -212,3 +212,25 @@ public class RaceFlowTests
         Assert.NotNull(GameObject.Find("GarleZa Global Volume").GetComponent<Volume>().profile);
     }
 }
+
+public class CommandTests
+{
+    [Fact]
+    public void EachUnknownCommandKeyNameOrMethodPrintsOneLineAndTheRunGoesOn()
+    {
+        Boot();
+        var lines = new System.Collections.Generic.List<string>();
+        GarleZa.Play.Commands.Output = lines.Add;
+        try
+        {
+            Do("fly", "press Escape", "click Nowhere", "toggle Nothing", "call Pre-Race Menu Nope", "set Player Car useUI maybe", "run 0.5");
+        }
+        finally
+        {
+            GarleZa.Play.Commands.Output = System.Console.WriteLine;
+        }
+        Assert.Equal(new[] { "unknown command: fly", "unknown key: Escape", "no active Button named 'Nowhere'", "no object named 'Nothing'",
+            "no method 'Nope' on 'Pre-Race Menu'", "'maybe' does not fit useUI (Boolean)" }, lines);
+        Assert.Equal(31, Time.frameCount);
+    }
+}

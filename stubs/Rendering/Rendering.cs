@@ -10,13 +10,8 @@ namespace UnityEngine
     public static class ScalableBufferManager
     {
         public static float widthScaleFactor { get; private set; } = 1f;
-        public static float heightScaleFactor { get; private set; } = 1f;
 
-        public static void ResizeBuffers(float widthScale, float heightScale)
-        {
-            widthScaleFactor = widthScale;
-            heightScaleFactor = heightScale;
-        }
+        public static void ResizeBuffers(float widthScale, float heightScale) => widthScaleFactor = widthScale;
     }
 }
 

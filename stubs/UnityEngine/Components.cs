@@ -29,9 +29,7 @@ namespace UnityEngine
         }
 
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None)
-            .FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-
-        public bool CompareTag(string t) => gameObject.tag == t;
+            .FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
     }
 
     public class RenderTexture : Object { }
@@ -339,7 +337,7 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) => colors.CopyTo(pixels, 0);
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
+        internal Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 

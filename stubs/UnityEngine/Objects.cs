@@ -259,22 +259,12 @@ namespace UnityEngine
         internal bool done;
         internal int steppedFrame;
         internal object waitingFor;
-        internal float resumeTime;
         internal Coroutine parent;
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
