@@ -10,16 +10,6 @@ using Gear = PrometeoCarController_Realistic_final_v2.GearState;
 
 public class DrivingTests
 {
-    static PrometeoCarController_Realistic_final_v2 Player => Get<PrometeoCarController_Realistic_final_v2>("Player Car");
-
-    // Through the flag and the countdown, with the player car free to drive.
-    static void Green()
-    {
-        Boot();
-        StartRace();
-        Host.Run(4.1f);
-    }
-
     [Fact]
     public void KeyboardDrivesShiftsBrakesReversesTurnsAndDrifts()
     {
@@ -57,15 +47,6 @@ public class DrivingTests
 
 public class CarPresentationTests
 {
-    static PrometeoCarController_Realistic_final_v2 Player => Get<PrometeoCarController_Realistic_final_v2>("Player Car");
-
-    static void Green()
-    {
-        Boot();
-        StartRace();
-        Host.Run(4.1f);
-    }
-
     [Fact]
     public void TouchThrottleDrivesWhileThePointerIsDown()
     {

@@ -34,6 +34,16 @@ static class Harness
         Host.Step(140);
     }
 
+    // Through the flag and the countdown, with the player car free to drive.
+    public static void Green()
+    {
+        Boot();
+        StartRace();
+        Host.Run(4.1f);
+    }
+
+    public static PrometeoCarController_Realistic_final_v2 Player => Get<PrometeoCarController_Realistic_final_v2>("Player Car");
+
     public static GameObject Object(string name) =>
         Resources.FindObjectsOfTypeAll<Transform>().Select(t => t.gameObject).First(g => g.name == name);
 

@@ -88,13 +88,6 @@ public class AITests
 
 public class TrackTests
 {
-    static void Green()
-    {
-        Boot();
-        StartRace();
-        Host.Run(4.1f);
-    }
-
     [Fact]
     public void CameraWidensAndBlursWithSpeedAndFollowsTheChassis()
     {
