@@ -22,15 +22,15 @@ public class DrivingTests
         Assert.Contains(Host.Log, l => l.StartsWith("[CAR MOTION DIAG] sample=first-throttle car=Player Car") && l.Contains("phase=simulated") && l.Contains("contacts=4"));
         Assert.True(Get<Image>("Throttle Bar").rectTransform.sizeDelta.y > 150f);
 
-        float heading = Player.transform.eulerAngles();
+        float heading = Player.transform.Yaw();
         Host.Hold(KeyCode.D);
         Do("hold W 1.5");
         Host.Release(KeyCode.D);
-        Assert.True(Player.transform.eulerAngles() > heading + 5f);
+        Assert.True(Player.transform.Yaw() > heading + 5f);
         Host.Hold(KeyCode.A);
         Do("hold W 1.5");
         Host.Release(KeyCode.A);
-        Assert.True(Player.transform.eulerAngles() < heading + 5f);
+        Assert.True(Player.transform.Yaw() < heading + 5f);
 
         Host.Hold(KeyCode.W);
         Do("hold Space 0.6");
@@ -112,5 +112,5 @@ public class CarPresentationTests
 static class Heading
 {
     // The car's yaw in degrees, turning right positive.
-    public static float eulerAngles(this Transform t) => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
+    public static float Yaw(this Transform t) => Mathf.Atan2(t.forward.x, t.forward.z) * Mathf.Rad2Deg;
 }
