@@ -8,6 +8,8 @@ using StandIn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 
 namespace GarleZa.Play
@@ -29,11 +31,12 @@ namespace GarleZa.Play
                     case "run" when words.Length == 2:
                         Host.Run(Seconds(words[1]));
                         return;
-                    case "hold" when words.Length == 3:
-                        KeyCode held = Key(words[1]);
-                        Host.Hold(held);
-                        Host.Run(Seconds(words[2]));
-                        Host.Release(held);
+                    case "hold" when words.Length > 2:
+                        KeyCode[] held = words[1..^1].Select(Key).ToArray();
+                        float seconds = Seconds(words[^1]);
+                        Array.ForEach(held, Host.Hold);
+                        Host.Run(seconds);
+                        Array.ForEach(held, Host.Release);
                         return;
                     case "press" when words.Length == 2:
                         KeyCode pressed = Key(words[1]);
@@ -45,7 +48,7 @@ namespace GarleZa.Play
                         Click(Name(0));
                         return;
                     case "toggle" when words.Length > 1:
-                        Toggle toggle = Component<Toggle>(Name(0));
+                        Toggle toggle = Active<Toggle>(Name(0), "Toggle");
                         toggle.isOn = !toggle.isOn;
                         return;
                     case "select" when words.Length > 2:
@@ -61,6 +64,13 @@ namespace GarleZa.Play
                         return;
                     case "set" when words.Length > 3:
                         Set(string.Join(" ", words.Skip(1).Take(words.Length - 3)), words[^2], words[^1]);
+                        return;
+                    case "get" when words.Length > 2:
+                        Get(Name(1), words[^1]);
+                        return;
+                    case "fps" when words.Length == 2:
+                        Host.FrameTime = 1f / (float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float fps) && fps > 0f && float.IsFinite(fps)
+                            ? fps : throw new CommandException("not a positive number of frames a second: " + words[1]));
                         return;
                     case "show" when words.Length == 1:
                         Show();
@@ -94,10 +104,14 @@ namespace GarleZa.Play
         static T Component<T>(string name) where T : Component =>
             Find(name).GetComponent<T>() ?? throw new CommandException($"no {typeof(T).Name} on '{name}'");
 
+        // The widget so named that a player can reach: on an active object.
+        static T Active<T>(string name, string kind, Func<T, bool> fits = null) where T : Selectable =>
+            Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(s => s.name == name && s.isActiveAndEnabled && (fits == null || fits(s)))
+            ?? throw new CommandException($"no active {kind} named '{name}'");
+
         static void Click(string name)
         {
-            Button button = Resources.FindObjectsOfTypeAll<Button>().FirstOrDefault(b => b.name == name && b.isActiveAndEnabled)
-                ?? throw new CommandException("no active Button named '" + name + "'");
+            Button button = Active<Button>(name, "Button");
             if (!button.IsInteractable())
                 throw new CommandException("'" + name + "' is not interactable");
             button.onClick.Invoke();
@@ -105,13 +119,11 @@ namespace GarleZa.Play
 
         static void Select(string name, int index)
         {
-            GameObject go = Find(name);
-            if (go.GetComponent<Dropdown>() is Dropdown dropdown)
+            Selectable widget = Active<Selectable>(name, "dropdown", s => s is Dropdown || s is TMP_Dropdown);
+            if (widget is Dropdown dropdown)
                 dropdown.value = index;
-            else if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown tmp)
-                tmp.value = index;
             else
-                throw new CommandException("no dropdown on '" + name + "'");
+                ((TMP_Dropdown)widget).value = index;
         }
 
         // As the editor's context menu or an inspector-wired button calls a method.
@@ -151,17 +163,40 @@ namespace GarleZa.Play
             throw new CommandException($"no field '{field}' on '{name}'");
         }
 
+        // The read side of set: a public field or property.
+        static void Get(string name, string member)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public;
+            foreach (Component c in Find(name).GetComponents<Component>())
+            {
+                Func<object, object> read = c.GetType().GetField(member, flags) is FieldInfo f ? f.GetValue
+                    : c.GetType().GetProperties(flags).FirstOrDefault(p => p.Name == member && p.GetIndexParameters().Length == 0) is PropertyInfo p ? p.GetValue : null;
+                if (read == null)
+                    continue;
+                Output(FormattableString.Invariant($"{name}.{member} = {read(c) ?? "null"}"));
+                return;
+            }
+            throw new CommandException($"no field or property '{member}' on '{name}'");
+        }
+
         static void Show()
         {
             Camera[] cameras = UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).ToArray();
             Output("camera: " + (cameras.Length == 0 ? "none" : string.Join(", ", cameras.Select(c => c.name))));
             Output("timeScale: " + Time.timeScale.ToString(CultureInfo.InvariantCulture));
+            var asset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
+            string upscaler = (RenderPipelineManager.currentPipeline as UniversalRenderPipeline)?.upscaler ?? "none";
+            Output(FormattableString.Invariant($"graphics: {Screen.width}x{Screen.height} {Screen.currentResolution.refreshRateRatio.value:0.##} Hz, shadows {QualitySettings.shadows}, ")
+                + FormattableString.Invariant($"render scale {asset?.renderScale:0.00}, upscaler {upscaler}, frame scale {ScalableBufferManager.widthScaleFactor:0.00}, LOD bias {QualitySettings.lodBias:0.00}, target {Application.targetFrameRate} fps"));
             foreach (Text text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
                 Output($"text {text.name}: {text.text.Replace("\n", "\\n")}");
             foreach (TextMeshProUGUI text in UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None))
                 Output($"text {text.name}: {text.text.Replace("\n", "\\n")}");
             foreach (Rigidbody body in UnityEngine.Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
                 Output(string.Format(CultureInfo.InvariantCulture, "body {0}: position {1}, {2:F1} km/h", body.name, body.position, body.linearVelocity.magnitude * 3.6f));
+            foreach (AudioSource sound in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(s => s.isPlaying))
+                Output(string.Format(CultureInfo.InvariantCulture, "sound {0}{1}: {2}, volume {3:F2}, pitch {4:F2}", sound.transform.parent != null ? sound.transform.parent.name + "/" : "",
+                    sound.name, sound.clip != null ? sound.clip.name : "<none>", sound.volume, sound.pitch));
         }
     }
 }

@@ -29,7 +29,7 @@ public class SettingsTests
         Assert.True(shadows.isOn && aa.isOn && ssr.isOn);
         Assert.Equal(AntialiasingMode.SubpixelMorphologicalAntiAliasing, main.antialiasing);
 
-        Do("toggle Shadows Toggle", "toggle Anti-Aliasing Toggle", "toggle SSR Toggle");
+        Do("click Settings Button", "toggle Shadows Toggle", "toggle Anti-Aliasing Toggle", "toggle SSR Toggle");
         Assert.Equal(ShadowQuality.Disable, QualitySettings.shadows);
         Assert.False(main.renderShadows);
         Assert.Equal(AntialiasingMode.None, main.antialiasing);
@@ -40,7 +40,7 @@ public class SettingsTests
         Assert.False(Get<Toggle>("Shadows Toggle").isOn || Get<Toggle>("SSR Toggle").isOn || Get<Toggle>("Anti-Aliasing Toggle").isOn);
         Assert.Equal(ShadowQuality.Disable, QualitySettings.shadows);
         Assert.Equal(AntialiasingMode.None, Get<UniversalAdditionalCameraData>("Track Camera").antialiasing);
-        Do("toggle SSR Toggle", "toggle Shadows Toggle");
+        Do("click Settings Button", "toggle SSR Toggle", "toggle Shadows Toggle");
         Get<Volume>("Global Volume").profile.TryGet(out reflections);
         Assert.Equal(Mode.ScreenSpace, reflections.mode.value);
         Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
@@ -49,7 +49,7 @@ public class SettingsTests
         Host.RegisterScene("Garage", Scenes.MainMenu);
         SceneManager.LoadScene("Garage");
         Host.Step(2);
-        Do("toggle Shadows Toggle");
+        Do("click Open Settings Button", "toggle Shadows Toggle");
         Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
         Assert.True(Get<UniversalAdditionalCameraData>("Main Camera").renderShadows);
     }
@@ -60,7 +60,7 @@ public class SettingsTests
         Boot("MainMenu");
         var pipeline = (UniversalRenderPipeline)RenderPipelineManager.currentPipeline;
         float lodBias = QualitySettings.lodBias;
-        Do("toggle Performance Mode Toggle");
+        Do("click Open Settings Button", "toggle Performance Mode Toggle");
         Assert.Equal(3, PlayerPrefs.GetInt("GarleZa.Settings.UpscalerMode", 0));
         Assert.Equal(0.7f, Asset.renderScale);
         Assert.Equal(0.35f, QualitySettings.lodBias);
@@ -97,7 +97,7 @@ public class SettingsTests
         Dropdown dropdown = Get<Dropdown>("Resolution Dropdown");
         Assert.Equal(new[] { "720p", "1080p" }, dropdown.options.Select(o => o.text));
         Assert.Equal(1, dropdown.value);
-        Do("select Resolution Dropdown 0");
+        Do("click Open Settings Button", "select Resolution Dropdown 0");
         Assert.Equal(1280, Screen.width);
         Assert.Equal("720p", Get<Text>("Resolution Caption").text);
         Do("select Resolution Dropdown 1");
@@ -193,7 +193,7 @@ public class PerformanceRuntimeTests
         Host.FrameTime = 1f / 120f;
         Host.Run(2.2f);
         Assert.Equal(0.65f, ScalableBufferManager.widthScaleFactor, 3);
-        Do("toggle Performance Mode Toggle");
+        Do("click Open Settings Button", "toggle Performance Mode Toggle");
         Assert.Equal(1f, ScalableBufferManager.widthScaleFactor);
     }
 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using StandIn;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -298,8 +299,11 @@ namespace UnityEngine
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
-            if (isActiveAndEnabled)
-                oneShots.Add(clip);
+            if (!isActiveAndEnabled)
+                return;
+            oneShots.Add(clip);
+            Transform parent = transform.parent;
+            Host.Write($"sound {(parent != null ? parent.name + "/" : "")}{name} plays {(clip != null ? clip.name : "<none>")}");
         }
 
         internal override void OnEngineEnable()
