@@ -111,6 +111,9 @@ namespace GarleZa.Play
             mainCamera.gameObject.AddComponent<GarleZaCameraController>();
             Camera firstPerson = CameraAt("First Person Camera", car, new Vector3(-0.35f, 0.75f, -0.1f), Quaternion.identity);
             Camera lookBack = CameraAt("Look Back Camera", car, new Vector3(0f, 1.2f, 1.5f), Quaternion.Euler(5f, 180f, 0f));
+            // Off until the switcher, held with the race, picks a view.
+            firstPerson.gameObject.SetActive(false);
+            lookBack.gameObject.SetActive(false);
             var switcher = Make("Camera Switcher").AddComponent<GarleZaCameraSwitcher>();
             switcher.thirdPersonCamera = mainCamera;
             switcher.firstPersonCamera = firstPerson;
@@ -175,7 +178,7 @@ namespace GarleZa.Play
             preRace.trackCamera = trackCamera;
             preRace.playerCamera = mainCamera;
             preRace.gameplayObjects.AddRange(new[] { ai.aiCar01.gameObject, ai.aiCar02.gameObject, ai.aiCar03.gameObject, single.gameObject });
-            preRace.gameplayComponents.AddRange(new Behaviour[] { player, pause, aiSound, minimap });
+            preRace.gameplayComponents.AddRange(new Behaviour[] { player, pause, aiSound, minimap, switcher });
             preRace.menuMusic = Make("Menu Music").AddComponent<AudioSource>();
             preRace.menuMusic.clip = Clip("menu_music");
             preRace.menuMusic.playOnAwake = false;

@@ -165,9 +165,14 @@ public class RaceFlowTests
     public void CameraSwitcherCyclesViewsAndLooksBackWhileQIsHeld()
     {
         Boot();
-        StartRace();
         GameObject third = Object("Main Camera"), first = Object("First Person Camera"), back = Object("Look Back Camera");
+        string[] Enabled() => UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).Select(c => c.name).ToArray();
 
+        // The views wait for the race: nothing changes in the menu, and the release leaves the third-person view alone.
+        Do("press C", "hold Q 0.2", "press C");
+        Assert.Equal(new[] { "Track Camera" }, Enabled());
+        StartRace();
+        Assert.Equal(new[] { "Main Camera" }, Enabled());
         Do("press C");
         Assert.True(first.activeSelf && !third.activeSelf && !back.activeSelf);
         Do("hold Q 0.2");
