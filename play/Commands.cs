@@ -195,8 +195,7 @@ namespace GarleZa.Play
             foreach (Rigidbody body in UnityEngine.Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
                 Output(string.Format(CultureInfo.InvariantCulture, "body {0}: position {1}, {2:F1} km/h", body.name, body.position, body.linearVelocity.magnitude * 3.6f));
             foreach (AudioSource sound in UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(s => s.isPlaying))
-                Output(string.Format(CultureInfo.InvariantCulture, "sound {0}{1}: {2}, volume {3:F2}, pitch {4:F2}", sound.transform.parent != null ? sound.transform.parent.name + "/" : "",
-                    sound.name, sound.clip != null ? sound.clip.name : "<none>", sound.volume, sound.pitch));
+                Output(Host.Sound(sound, ": ", sound.clip) + string.Format(CultureInfo.InvariantCulture, ", volume {0:F2}, pitch {1:F2}", sound.volume, sound.pitch));
         }
     }
 }

@@ -28,6 +28,13 @@ namespace StandIn
                 Console.WriteLine(line.Replace("\n", "\\n"));
         }
 
+        // A sound as play/'s `show` and the log name it: "sound <parent>/<object><separator><clip>".
+        public static string Sound(AudioSource source, string separator, AudioClip clip)
+        {
+            Transform parent = source.transform.parent;
+            return $"sound {(parent != null ? parent.name + "/" : "")}{source.name}{separator}{(clip != null ? clip.name : "<none>")}";
+        }
+
         public static void RegisterScene(string name, Action build) => Engine.sceneBuilders[name] = build;
 
         // Runs the game's [RuntimeInitializeOnLoadMethod] methods, then loads the first scene.

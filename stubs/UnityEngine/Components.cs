@@ -302,8 +302,7 @@ namespace UnityEngine
             if (!isActiveAndEnabled)
                 return;
             oneShots.Add(clip);
-            Transform parent = transform.parent;
-            Host.Write($"sound {(parent != null ? parent.name + "/" : "")}{name} plays {(clip != null ? clip.name : "<none>")}");
+            Host.Write(Host.Sound(this, " plays ", clip));
         }
 
         internal override void OnEngineEnable()
