@@ -52,7 +52,7 @@ namespace GarleZa.Play
                         toggle.isOn = !toggle.isOn;
                         return;
                     case "select" when words.Length > 2:
-                        Select(Name(1), int.Parse(words[^1], CultureInfo.InvariantCulture));
+                        Select(Name(1), Index(words[^1]));
                         return;
                     case "touch" when words.Length > 2 && (words[^1] == "down" || words[^1] == "up"):
                         EventTriggerType type = words[^1] == "down" ? EventTriggerType.PointerDown : EventTriggerType.PointerUp;
@@ -91,6 +91,9 @@ namespace GarleZa.Play
 
         static float Seconds(string word) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out float s) && s >= 0f
             ? s : throw new CommandException("not a number of seconds: " + word);
+
+        static int Index(string word) => int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)
+            ? i : throw new CommandException("not an index: " + word);
 
         static KeyCode Key(string word) => Enum.TryParse(word, out KeyCode key) && Enum.IsDefined(key)
             ? key : throw new CommandException("unknown key: " + word);

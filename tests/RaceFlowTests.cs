@@ -228,16 +228,17 @@ public class CommandTests
         GarleZa.Play.Commands.Output = lines.Add;
         try
         {
-            Do("fly", "hold W Escape 0.5", "click Nowhere", "get Nothing enabled", "toggle Shadows Toggle", "call Pre-Race Menu Nope",
-                "set Player Car useUI maybe", "get Player Car nope", "fps 0", "run 0.5");
+            Do("fly", "hold W Escape 0.5", "click Nowhere", "get Nothing enabled", "toggle Shadows Toggle",
+                "select Resolution Dropdown 720p", "call Pre-Race Menu Nope", "set Player Car useUI maybe", "get Player Car nope", "fps 0", "run 0.5");
         }
         finally
         {
             GarleZa.Play.Commands.Output = System.Console.WriteLine;
         }
         Assert.Equal(new[] { "unknown command: fly", "unknown key: Escape", "no active Button named 'Nowhere'", "no object named 'Nothing'",
-            "no active Toggle named 'Shadows Toggle'", "no method 'Nope' on 'Pre-Race Menu'", "'maybe' does not fit useUI (Boolean)",
-            "no field or property 'nope' on 'Player Car'", "not a positive number of frames a second: 0" }, lines);
+            "no active Toggle named 'Shadows Toggle'", "not an index: 720p",
+            "no method 'Nope' on 'Pre-Race Menu'", "'maybe' does not fit useUI (Boolean)", "no field or property 'nope' on 'Player Car'",
+            "not a positive number of frames a second: 0" }, lines);
         Assert.Equal(31, Time.frameCount);
         Assert.False(Input.GetKey(KeyCode.W));
         Assert.True(Get<Toggle>("Shadows Toggle").isOn);
