@@ -150,13 +150,16 @@ public class AIRacingDriver : MonoBehaviour
             (pathSteering * 0.85f + angleSteering * 0.7f) *
             steeringSensitivity;
 
+        Vector3 closestPoint =
+            track.GetPoint(currentIndex);
+
         float distanceFromLine = Vector3.Distance(
             new Vector3(
                 transform.position.x,
-                targetPoint.y,
+                closestPoint.y,
                 transform.position.z
             ),
-            targetPoint
+            closestPoint
         );
 
         // Far from the line, steering is boosted to rejoin it; the clamp below still caps it at

@@ -57,7 +57,18 @@ public class AITests
     {
         Boot();
         StartRace();
-        Host.Run(4f);
+        Host.Run(11.5f);
+        // Nudged 3 m off the straight at speed, it steers back without weaving.
+        Rigidbody car = Get<Rigidbody>("AI Racing Car");
+        car.position += new Vector3(0f, 0f, 3f);
+        Host.Run(2.5f);
+        float yawRate = 0f;
+        for (int frame = 0; frame < 150; frame++)
+        {
+            Host.Step();
+            yawRate = Mathf.Max(yawRate, Mathf.Abs(car.angularVelocity.y));
+        }
+        Assert.True(yawRate < 0.5f, yawRate.ToString());
         (float driven, float stray) = Race(new[] { "AI Racing Car" }, 25f)[0];
         Assert.True(driven > 200f, driven.ToString());
         Assert.True(stray < 10f, stray.ToString());
