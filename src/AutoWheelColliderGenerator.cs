@@ -119,26 +119,28 @@ public class AutoWheelColliderGenerator : MonoBehaviour
 
         WheelGeometry geometry = AnalyzeWheelGeometry(wheel);
 
-        Vector3 center = geometry.centerWorld;
+        Vector3 center = calculateCenterFromGeometry ? geometry.centerWorld : wheel.position;
 
-        // Placed at the mesh-bounds centre in world space and aligned to the car rather than the
-        // wheel, so wheel spin does not tilt the collider.
+        // Placed at the mesh-bounds centre, or at the wheel's pivot when the centre is not taken
+        // from geometry, and aligned to the car rather than the wheel, so wheel spin does not tilt
+        // the collider.
         colliderTransform.position = center;
         colliderTransform.rotation = carRoot.rotation;
         colliderTransform.localScale = Vector3.one;
 
         WheelCollider wheelCollider = colliderObject.AddComponent<WheelCollider>();
 
-        // For example, a 0.34 m geometry radius × 1.05 gives 0.357 m.
-        wheelCollider.radius = geometry.radius * radiusMultiplier;
+        // For example, a 0.34 m geometry radius × 1.05 gives 0.357 m. Without the geometry
+        // radius, the 0.35 m default used for a wheel with no renderers is taken.
+        wheelCollider.radius = (calculateRadiusFromGeometry ? geometry.radius : 0.35f) * radiusMultiplier;
 
         return wheelCollider;
     }
 
     /// <summary>
-    /// The axle is taken as the thinnest axis of world-aligned bounds, and the radius as half the
-    /// larger remaining size. For a size of (0.25, 0.68, 0.66), x is thinnest, so the radius is
-    /// 0.68 / 2 = 0.34.
+    /// The axle is taken as the thinnest axis of the bounds, aligned to the car or, with
+    /// useCarLocalSpace off, to the world, and the radius as half the larger remaining size. For a
+    /// size of (0.25, 0.68, 0.66), x is thinnest, so the radius is 0.68 / 2 = 0.34.
     /// </summary>
     private WheelGeometry AnalyzeWheelGeometry(Transform wheelRoot)
     {
@@ -213,8 +215,16 @@ public class AutoWheelColliderGenerator : MonoBehaviour
             };
         }
 
-        // The bounds start at the first vertex, not at the default zero box, so the world origin
-        // is not pulled into the bounds.
+        // In the car's local space the bounds follow the car's axes, so a yawed car still shows
+        // its axle as the thinnest axis.
+        if (useCarLocalSpace)
+        {
+            for (int i = 0; i < worldVertices.Count; i++)
+                worldVertices[i] = carRoot.InverseTransformPoint(worldVertices[i]);
+        }
+
+        // The bounds start at the first vertex, not at the default zero box, so the origin is not
+        // pulled into the bounds.
         Bounds bounds = new Bounds(worldVertices[0], Vector3.zero);
 
         for (int i = 1; i < worldVertices.Count; i++)
@@ -226,7 +236,7 @@ public class AutoWheelColliderGenerator : MonoBehaviour
 
         int smallestAxis = GetSmallestAxis(size);
 
-        Vector3 wheelCenter = bounds.center;
+        Vector3 wheelCenter = useCarLocalSpace ? carRoot.TransformPoint(bounds.center) : bounds.center;
 
         float radius;
 

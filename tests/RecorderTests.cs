@@ -106,6 +106,11 @@ public class RecorderTests
         WheelCollider fl = parent.Find("WheelCollider_FL").GetComponent<WheelCollider>();
         Assert.Equal(0.34f, fl.radius, 3);
         Assert.True(Vector3.Distance(fl.transform.position, car.Find("Wheel FL").position) < 0.001f);
+        // Run again on a yawed car, the wheels are measured along the car's axes.
+        car.rotation = Quaternion.Euler(0f, 30f, 0f);
+        Do("call Player Car GenerateWheelColliders");
+        Host.Step();
+        Assert.Equal(0.34f, parent.Find("WheelCollider_FL").GetComponent<WheelCollider>().radius, 3);
 
         Do("call Player Car DeleteGeneratedWheelColliders");
         Host.Step();
