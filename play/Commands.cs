@@ -189,7 +189,7 @@ namespace GarleZa.Play
             Output("timeScale: " + Time.timeScale.ToString(CultureInfo.InvariantCulture));
             var asset = GraphicsSettings.currentRenderPipeline as UniversalRenderPipelineAsset;
             string upscaler = (RenderPipelineManager.currentPipeline as UniversalRenderPipeline)?.upscaler ?? "none";
-            Output(FormattableString.Invariant($"graphics: {Screen.width}x{Screen.height} {Screen.currentResolution.refreshRateRatio.value:0.##} Hz, shadows {QualitySettings.shadows}, ")
+            Output(FormattableString.Invariant($"graphics: {Screen.width}x{Screen.height} {Screen.currentResolution.refreshRateRatio.value:0.##} Hz {Screen.fullScreenMode}, shadows {QualitySettings.shadows}, ")
                 + FormattableString.Invariant($"render scale {asset?.renderScale:0.00}, upscaler {upscaler}, frame scale {ScalableBufferManager.widthScaleFactor:0.00}, LOD bias {QualitySettings.lodBias:0.00}, target {Application.targetFrameRate} fps"));
             foreach (Text text in UnityEngine.Object.FindObjectsByType<Text>(FindObjectsSortMode.None))
                 Output($"text {text.name}: {text.text.Replace("\n", "\\n")}");

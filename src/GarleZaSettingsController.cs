@@ -303,6 +303,6 @@ public sealed class GarleZaSettingsController : MonoBehaviour
         // The settings are saved before switching modes, so the choice persists even if the mode
         // switch misbehaves.
         PlayerPrefs.Save();
-        Screen.SetResolution(mode.width, mode.height, FullScreenMode.ExclusiveFullScreen, mode.refreshRateRatio);
+        Screen.SetResolution(mode.width, mode.height, Screen.fullScreenMode, mode.refreshRateRatio);
     }
 }

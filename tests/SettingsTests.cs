@@ -108,6 +108,7 @@ public class SettingsTests
         Boot("MainMenu", keepPrefs: true);
         Assert.Equal(0, Get<Dropdown>("Resolution Dropdown").value);
         Assert.Equal(720, Screen.height);
+        Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
 
         Screen.resolutions = new[] { new Resolution { width = 1024, height = 768 } };
         SceneManager.LoadScene("MainMenu");

@@ -151,6 +151,7 @@ namespace UnityEngine
         public static int width { get; private set; }
         public static int height { get; private set; }
         public static Resolution currentResolution { get; private set; }
+        public static FullScreenMode fullScreenMode { get; private set; }
         public static Resolution[] resolutions { get; set; }
 
         static Screen() => Reset();
@@ -159,6 +160,7 @@ namespace UnityEngine
         {
             Screen.width = width;
             Screen.height = height;
+            fullScreenMode = fullscreenMode;
             currentResolution = new Resolution { width = width, height = height, refreshRateRatio = preferredRefreshRate };
         }
 
