@@ -643,10 +643,10 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
     private bool ValidSurface(Collider c)
     {
         // Excludes the car's own colliders. Otherwise the suspension cast would land on its own
-        // body.
+        // body. Ground under the same scene root as the car still counts.
         if (!c || c == chassisCollider || c.attachedRigidbody == _rb) return false;
         Transform t = c.transform;
-        return !t.IsChildOf(_body) && !t.IsChildOf(_root);
+        return !t.IsChildOf(_body);
     }
 
     /// <summary>

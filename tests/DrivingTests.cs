@@ -1,8 +1,10 @@
 using System.Linq;
+using GarleZa.Play;
 using StandIn;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
 using static Harness;
@@ -42,6 +44,20 @@ public class DrivingTests
         Assert.Equal(Gear.Reverse, Player.currentGear);
         Assert.Equal("R", Get<Text>("Gear Text").text);
         Assert.True(Vector3.Dot(Get<Rigidbody>("Player Car").linearVelocity, Player.transform.forward) < -1f);
+
+        // Placed under the track's root, the car still stands and drives on the track's ground.
+        Host.RegisterScene("Nested", () =>
+        {
+            Scenes.SampleScene();
+            Object("Player Car").transform.SetParent(Object("Spa-Francorchamps Track").transform, true);
+        });
+        SceneManager.LoadScene("Nested");
+        Host.Step(2);
+        StartRace();
+        Host.Run(4.1f);
+        Do("hold W 3");
+        Assert.True(Player.carSpeed > 30f);
+        Assert.Equal(0.78f, Player.transform.position.y, 1);
     }
 }
 
