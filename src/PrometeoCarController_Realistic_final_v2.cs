@@ -805,8 +805,9 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // is zero in neutral or mid-shift.
         float engineBrakeTorque = currentGear == GearState.Neutral || _shifting ? 0f : Mathf.Max(0f, (float)decelerationMultiplier) * 8f * Mathf.Abs(_ratios[(int)currentGear]) * Mathf.Max(.01f, finalDriveRatio) * (1f - _throttle) * .25f;
         // Reverse gear, or rolling backwards faster than .5 m/s, uses the reverse limit. Otherwise
-        // the lower of maxSpeed and this gear's top speed applies.
-        float legalSpeed = (int)currentGear == 0 || _forwardSpeed < -.5f ? Mathf.Max(1f, (float)maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, (float)maxSpeed), _gearLimits[(int)currentGear]);
+        // the lower of maxSpeed and this gear's top speed applies, or maxSpeed alone without the
+        // realistic drivetrain, as for the drive torque.
+        float legalSpeed = (int)currentGear == 0 || _forwardSpeed < -.5f ? Mathf.Max(1f, (float)maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, (float)maxSpeed), useRealisticDrivetrain ? _gearLimits[(int)currentGear] : Mathf.Max(1f, (float)maxSpeed));
         float limiterExcess = Mathf.Max(0f, Mathf.Abs(_forwardSpeed) - legalSpeed / 3.6f);
         // A speed limiter beyond the legal speed acts as extra brake torque, proportional to the
         // excess in m/s.

@@ -58,6 +58,12 @@ public class DrivingTests
         Do("hold W 3");
         Assert.True(Player.carSpeed > 30f);
         Assert.Equal(0.78f, Player.transform.position.y, 1);
+
+        // Without the realistic drivetrain the car keeps first gear, and only maxSpeed caps it.
+        Green();
+        Do("set Player Car useRealisticDrivetrain False", "set Player Car maxSpeed 120", "hold W 7");
+        Assert.Equal(Gear.Forward1, Player.currentGear);
+        Assert.True(Player.carSpeed > 110f, Player.carSpeed.ToString());
     }
 }
 
