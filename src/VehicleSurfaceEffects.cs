@@ -84,6 +84,11 @@ public sealed class VehicleSurfaceEffects : MonoBehaviour
     private Transform[] shakeTransforms;
     private Vector3[] shakeBaseLocalPositions;
     private Quaternion[] shakeBaseLocalRotations;
+    /// <summary>
+    /// Shake cycles so far, advanced each frame at that frame's frequency, so a speed change alters
+    /// the rate without making the phase jump.
+    /// </summary>
+    private float shakePhase;
 
     private void Awake()
     {
@@ -231,21 +236,21 @@ public sealed class VehicleSurfaceEffects : MonoBehaviour
         float translation = gravelShakeAmplitude * Mathf.Lerp(0.85f, 1.3f, speedInfluence);
         // With defaults at 20 m/s this gives 8 + 20 × 0.45 = 17 Hz.
         float frequency = gravelShakeFrequency + speedMetersPerSecond * gravelShakeSpeedFrequency;
-        float time = Time.time;
+        shakePhase += frequency * Time.deltaTime;
 
         // Two phase-offset oscillators produce an organic shake/chatter rather
         // than a mechanical single-tone wobble.
-        float x = (Mathf.Sin(time * frequency * TwoPi) * 0.65f
-            + Mathf.Sin(time * frequency * TwoPi * 1.73f) * 0.35f) * translation;
-        float y = Mathf.Sin(time * frequency * TwoPi * 0.79f + 0.8f) * translation * 0.4f;
-        float z = Mathf.Cos(time * frequency * TwoPi * 1.21f) * translation * 0.25f;
+        float x = (Mathf.Sin(shakePhase * TwoPi) * 0.65f
+            + Mathf.Sin(shakePhase * TwoPi * 1.73f) * 0.35f) * translation;
+        float y = Mathf.Sin(shakePhase * TwoPi * 0.79f + 0.8f) * translation * 0.4f;
+        float z = Mathf.Cos(shakePhase * TwoPi * 1.21f) * translation * 0.25f;
         // Components are swapped on purpose. The larger two-tone chatter goes on the car's local
         // up axis, the 0.4 term sideways and the 0.25 term forward.
         Vector3 worldOffset = transform.TransformDirection(new Vector3(y, x, z));
 
         float rotationAmplitude = gravelShakeRotationAmplitude * Mathf.Lerp(0.85f, 1.2f, speedInfluence);
-        float pitch = Mathf.Sin(time * frequency * TwoPi * 0.83f + 0.4f) * rotationAmplitude;
-        float roll = Mathf.Sin(time * frequency * TwoPi * 1.07f) * rotationAmplitude * 0.65f;
+        float pitch = Mathf.Sin(shakePhase * TwoPi * 0.83f + 0.4f) * rotationAmplitude;
+        float roll = Mathf.Sin(shakePhase * TwoPi * 1.07f) * rotationAmplitude * 0.65f;
 
         for (int i = 0; i < shakeTransforms.Length; i++)
         {

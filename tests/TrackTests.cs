@@ -218,6 +218,19 @@ public class TrackTests
         Assert.True(shook || body.localPosition != rest);
 
         Host.Hold(KeyCode.S);
+        // Sampled finely while the car brakes on the gravel, the shake moves on smoothly
+        // instead of jumping each time the speed changes.
+        Do("fps 1200");
+        float jump = 0f;
+        Vector3 last = body.localPosition;
+        for (int frame = 0; frame < 240; frame++)
+        {
+            Host.Step();
+            jump = Mathf.Max(jump, Vector3.Distance(body.localPosition, last));
+            last = body.localPosition;
+        }
+        Do("fps 60");
+        Assert.True(jump < 0.01f, jump.ToString());
         for (int frame = 0; frame < 300 && rb.linearVelocity.magnitude > 0.3f; frame++)
             Host.Step();
         Host.Release(KeyCode.S);
