@@ -37,6 +37,7 @@ public class GarleZaCameraSwitcher : MonoBehaviour
         if (Input.GetKeyDown(KeyCode.C))
         {
             isFirstPerson = !isFirstPerson;
+            wasFirstPersonBeforeLookBack = isFirstPerson;
 
             if (isFirstPerson)
                 SwitchCamera(firstPersonCamera);
@@ -55,8 +56,7 @@ public class GarleZaCameraSwitcher : MonoBehaviour
         // Q release
         if (Input.GetKeyUp(KeyCode.Q))
         {
-            // Uses the view saved when Q was pressed, not the current flag. A C press while Q is
-            // held changes the flag and leaves the look-back view.
+            // Uses the view saved when Q was pressed, or the one a C press chose while Q was held.
             if (wasFirstPersonBeforeLookBack)
                 SwitchCamera(firstPersonCamera);
             else
