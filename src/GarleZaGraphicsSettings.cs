@@ -120,7 +120,7 @@ internal static class GarleZaGraphicsSettings
         antialiasingWhenEnabled = enabledAntialiasing == AntialiasingMode.None
             ? AntialiasingMode.SubpixelMorphologicalAntiAliasing
             : enabledAntialiasing;
-        ApplyToScene(SceneManager.GetActiveScene());
+        ApplyToLoadedScenes();
         GarleZaPerformanceRuntime.RefreshLoadedScenes();
     }
 
@@ -129,7 +129,7 @@ internal static class GarleZaGraphicsSettings
         screenSpaceReflectionsEnabled = enabled;
         PlayerPrefs.SetInt(SsrKey, enabled ? 1 : 0);
         PlayerPrefs.Save();
-        ApplyToScene(SceneManager.GetActiveScene());
+        ApplyToLoadedScenes();
     }
 
     internal static void SetAntiAliasingEnabled(bool enabled)
@@ -137,7 +137,7 @@ internal static class GarleZaGraphicsSettings
         antiAliasingEnabled = enabled;
         PlayerPrefs.SetInt(AntiAliasingKey, enabled ? 1 : 0);
         PlayerPrefs.Save();
-        ApplyToScene(SceneManager.GetActiveScene());
+        ApplyToLoadedScenes();
     }
 
     internal static void SetShadowsEnabled(bool enabled)
@@ -145,7 +145,7 @@ internal static class GarleZaGraphicsSettings
         shadowsEnabled = enabled;
         PlayerPrefs.SetInt(ShadowsKey, enabled ? 1 : 0);
         PlayerPrefs.Save();
-        ApplyToScene(SceneManager.GetActiveScene());
+        ApplyToLoadedScenes();
         GarleZaPerformanceRuntime.RefreshLoadedScenes();
     }
 
@@ -275,6 +275,12 @@ internal static class GarleZaGraphicsSettings
         }
 
         return false;
+    }
+
+    private static void ApplyToLoadedScenes()
+    {
+        for (int sceneIndex = 0; sceneIndex < SceneManager.sceneCount; sceneIndex++)
+            ApplyToScene(SceneManager.GetSceneAt(sceneIndex));
     }
 
     private static void ApplyToScene(Scene scene)
