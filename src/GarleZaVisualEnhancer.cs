@@ -47,8 +47,8 @@ public class GarleZaVisualEnhancer : MonoBehaviour
     [Range(-100f, 100f)] public float temperature = 2f;
     [Range(-100f, 100f)] public float tint = 1f;
 
-    Light directionalLight;
-    Volume globalVolume;
+    [SerializeField] Light directionalLight;
+    [SerializeField] Volume globalVolume;
     VolumeProfile profile;
 
     void Awake()
@@ -73,8 +73,7 @@ public class GarleZaVisualEnhancer : MonoBehaviour
             }
         }
 
-        // With auto-find off, directionalLight is never assigned in the shown code, so this
-        // warning is always taken.
+        // With auto-find off, the light assigned in the inspector is used.
         if (directionalLight == null)
         {
             Debug.LogWarning("GarleZaVisualEnhancer: No Directional Light found.");
