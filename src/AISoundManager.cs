@@ -415,6 +415,9 @@ public class AISoundManager : MonoBehaviour
 
                 source.volume = data.originalVolumes[j];
             }
+
+            // Marked unsettled, so the fade is applied again once the manager is re-enabled.
+            data.dirty = true;
         }
     }
 
