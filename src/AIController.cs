@@ -334,6 +334,7 @@ public class AIController : MonoBehaviour
         driver.targetThrottle = 1f;
         driver.targetBrake = 0f;
         driver.smoothSteering = 0f;
+        driver.smoothThrottle = 1f;
         driver.smoothBrake = 0f;
         driver.debugTarget = driver.car.position + FlatNormalized(driver.car.forward) * baseLookAhead;
     }
