@@ -1580,6 +1580,9 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // Rescans only when the direct child count changes.
         if (_rpmChildren != rpmSegments.childCount)
         {
+            // Known segments get their base colours back first, so the rescan reads those and
+            // not the tint.
+            for (int i = 0; i < _rpmCount; i++) if (_rpmImages[i]) _rpmImages[i].color = _rpmColors[i];
             _rpmCount = 0;
             CollectRPMImages(rpmSegments);
             _rpmChildren = rpmSegments.childCount;
