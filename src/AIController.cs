@@ -862,10 +862,10 @@ public class AIController : MonoBehaviour
         if (target >= lineLength) target %= lineLength;
 
         // The binary search returns the first point whose cumulative distance is not below the
-        // target. The closing entry at cumulativeDistances[count] is never searched, so the result
-        // stays in 0..count-1.
+        // target. A target on the closing segment finds the entry at cumulativeDistances[count],
+        // which wraps to point 0.
         int low = 0;
-        int high = linePositions.Length - 1;
+        int high = linePositions.Length;
         while (low < high)
         {
             int mid = (low + high) >> 1;
