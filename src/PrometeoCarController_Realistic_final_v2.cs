@@ -645,8 +645,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // Excludes the car's own colliders. Otherwise the suspension cast would land on its own
         // body. Ground under the same scene root as the car still counts.
         if (!c || c == chassisCollider || c.attachedRigidbody == _rb) return false;
-        Transform t = c.transform;
-        return !t.IsChildOf(_body);
+        return !c.transform.IsChildOf(_body);
     }
 
     /// <summary>
@@ -659,7 +658,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         Vector3 origin = _body.TransformPoint(w.restLocal);
         bool grounded = false;
         RaycastHit hit = default;
-        float upperLimit = w.bump + w.radius + .02f, droop = w.droop;
+        float upperLimit = w.bump + w.radius + .02f, rawExtension = w.droop;
         bool found = false;
         // Up to three casts. Each miss raises the start point by a diameter plus the travel, so a
         // wheel that has sunk into geometry can still find the surface above it.
@@ -684,7 +683,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
                 // register, and up to droop plus 1 mm, so a fully hanging wheel still counts as
                 // touching.
                 if (candidateExtension < -w.bump - w.radius * .5f || candidateExtension > w.droop + .001f || candidate.distance >= best) continue;
-                best = candidate.distance; hit = candidate; droop = candidateExtension; grounded = true;
+                best = candidate.distance; hit = candidate; rawExtension = candidateExtension; grounded = true;
             }
             found = grounded;
             if (!found) upperLimit += w.radius * 2f + w.travel;
@@ -714,13 +713,13 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         float relativeNormal = Vector3.Dot(_rb.GetPointVelocity(w.point) - w.groundVelocity, newNormal);
         // Positive means compressing. The value is clamped to plus or minus 6 m/s and then
         // low-passed, so one noisy cast cannot slam the damper.
-        float compressionVelocity = carried ? (w.previousExtension - droop) / dt : -relativeNormal;
+        float compressionVelocity = carried ? (w.previousExtension - rawExtension) / dt : -relativeNormal;
         compressionVelocity = Mathf.Clamp(compressionVelocity, -6f, 6f);
         w.compressionVelocity = Mathf.Lerp(w.compressionVelocity, compressionVelocity, 1f - Mathf.Exp(-35f * dt));
-        w.previousExtension = droop;
+        w.previousExtension = rawExtension;
         // The raw value is kept unclamped in previousExtension for the next derivative, while
         // extension is limited to the travel range.
-        w.extension = Mathf.Clamp(droop, -w.bump, w.droop);
+        w.extension = Mathf.Clamp(rawExtension, -w.bump, w.droop);
 
         float compression = w.droop - w.extension;
         // Converts rest load back to the kg resting on this corner. For example, 2943 N / 9.81 is
@@ -733,7 +732,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         float raw = w.spring * compression + stableDamper * w.compressionVelocity;
         // Bump-stop term. It starts once compression goes past 80 % of bump travel and adds twice
         // the spring rate on top of it.
-        float impact = Mathf.Max(0f, -droop - w.bump * .8f);
+        float impact = Mathf.Max(0f, -rawExtension - w.bump * .8f);
         raw += w.spring * impact * 2f;
         // Load cap is five times the static corner load plus this wheel's quarter share of
         // downforce. For example, at 100 km/h (27.78 m/s) the speed factor is 1, so 900 N of
@@ -768,9 +767,9 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // a difference of .11 m with travel .22 gives 1 times strength.
         if (sample) cached = ((_wheels[right].extension - _wheels[left].extension) * 2f / (_wheels[left].travel + _wheels[right].travel)) * strength;
         // A bar can move at most 75 % of either wheel's load, so no wheel is pulled negative.
-        float raw = Mathf.Clamp(cached, -_wheels[left].load * .75f, _wheels[right].load * .75f);
-        _wheels[left].load += raw;
-        _wheels[right].load -= raw;
+        float transfer = Mathf.Clamp(cached, -_wheels[left].load * .75f, _wheels[right].load * .75f);
+        _wheels[left].load += transfer;
+        _wheels[right].load -= transfer;
     }
 
     /// <summary>
@@ -796,35 +795,34 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         float bias = Mathf.Clamp(frontBrakeBias, .5f, .8f);
         // Standard automotive split: index 0,1 are FRONT; 2,3 are REAR.
         float axle = index >= 2 ? (1f - bias) / Mathf.Max(.1f, bias) : 1f;
-        float brakeTorque = Mathf.Max(0f, (float)brakeForce) * brake * axle;
+        float brakeTorque = Mathf.Max(0f, brakeForce) * brake * axle;
         // The handbrake acts on the rear wheels only, at 1.5 times brakeForce, regardless of
         // pedal.
-        float handTorque = index >= 2 && _handbrake ? Mathf.Max(0f, (float)brakeForce) * 1.5f : 0f;
+        float handTorque = index >= 2 && _handbrake ? Mathf.Max(0f, brakeForce) * 1.5f : 0f;
         // Engine braking scales with total gear reduction and fades out with throttle. For
         // example, decel 2 in first gear is 2*8*3.2*3.42*.25, about 44 Nm at closed throttle. It
         // is zero in neutral or mid-shift.
-        float engineBrakeTorque = currentGear == GearState.Neutral || _shifting ? 0f : Mathf.Max(0f, (float)decelerationMultiplier) * 8f * Mathf.Abs(_ratios[(int)currentGear]) * Mathf.Max(.01f, finalDriveRatio) * (1f - _throttle) * .25f;
+        float engineBrakeTorque = currentGear == GearState.Neutral || _shifting ? 0f : Mathf.Max(0f, decelerationMultiplier) * 8f * Mathf.Abs(_ratios[(int)currentGear]) * Mathf.Max(.01f, finalDriveRatio) * (1f - _throttle) * .25f;
         // Reverse gear, or rolling backwards faster than .5 m/s, uses the reverse limit. Otherwise
         // the lower of maxSpeed and this gear's top speed applies, or maxSpeed alone without the
         // realistic drivetrain, as for the drive torque.
-        float legalSpeed = (int)currentGear == 0 || _forwardSpeed < -.5f ? Mathf.Max(1f, (float)maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, (float)maxSpeed), useRealisticDrivetrain ? _gearLimits[(int)currentGear] : Mathf.Max(1f, (float)maxSpeed));
+        float legalSpeed = (int)currentGear == 0 || _forwardSpeed < -.5f ? Mathf.Max(1f, maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, maxSpeed), useRealisticDrivetrain ? _gearLimits[(int)currentGear] : Mathf.Max(1f, maxSpeed));
         float limiterExcess = Mathf.Max(0f, Mathf.Abs(_forwardSpeed) - legalSpeed / 3.6f);
         // A speed limiter beyond the legal speed acts as extra brake torque, proportional to the
         // excess in m/s.
         float limiterTorque = limiterExcess * _mass * .25f * w.radius * 2f * Mathf.Clamp01(speedLimiterStrength);
         float totalBrake = handTorque + engineBrakeTorque + limiterTorque;
-        float absDurationFloor = Mathf.Max(.01f, absSlipThreshold);
+        float absThreshold = Mathf.Max(.01f, absSlipThreshold);
         // The ABS release ramp spans one threshold width. For example, with threshold .18, full
         // release comes at slip -.36.
-        float absReleaseRange = Mathf.Max(.05f, absDurationFloor);
+        float absReleaseRange = Mathf.Max(.05f, absThreshold);
         float absReleaseFraction = Mathf.Clamp01(absStrength);
 
         // An airborne wheel just spins up from drive and is slowed by brakes plus a small drag of
         // .1 times omega. No force reaches the chassis.
         if (!w.grounded || w.load <= 0f)
         {
-            float defaultBrake = brakeTorque + totalBrake;
-            w.omega = Mathf.MoveTowards(w.omega + drive * w.inverseInertia * dt, 0f, (defaultBrake + .1f * Mathf.Abs(w.omega)) * w.inverseInertia * dt);
+            w.omega = Mathf.MoveTowards(w.omega + drive * w.inverseInertia * dt, 0f, (brakeTorque + totalBrake + .1f * Mathf.Abs(w.omega)) * w.inverseInertia * dt);
             LimitWheelOmega(ref w); return;
         }
 
@@ -835,7 +833,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         float vy = Vector3.Dot(v, w.right) + Vector3.Dot(_gravity, w.right) * dt;
         // Treats the chassis as shared equally by four wheels. Each wheel sees a quarter of the
         // mass.
-        float effectiveMass = 4f * _inverseMass;
+        float inverseQuarterMass = 4f * _inverseMass;
         // Grip per newton drops slightly as load rises (load to the power -.12), clamped to .65 to
         // 1.25. For example, at twice the rest load the factor is about .92.
         float loadFactor = Mathf.Clamp(Mathf.Pow(Mathf.Max(.05f, w.load / Mathf.Max(1f, w.restLoad)), -.12f), .65f, 1.25f);
@@ -844,7 +842,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // The handbrake drift blend divides rear lateral grip by up to handbrakeDriftMultiplier.
         // For example, 5 at full blend leaves 20 % of lateral peak.
         float lateralDrift = index >= 2 ? 1f / Mathf.Lerp(1f, Mathf.Max(1, handbrakeDriftMultiplier), _driftBlend) : 1f;
-        float normalPeakForce = peakForce * lateralDrift;
+        float lateralPeakForce = peakForce * lateralDrift;
         float fx = 0f, fy = 0f;
 
         for (int step_i = 0; step_i < steps; step_i++)
@@ -855,9 +853,9 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
             // ABS reduces only the service brake, never with the handbrake held, and only once
             // slip is more negative than the threshold. For example, slip -.27 with threshold .18
             // gives progress .5, so brake is multiplied by 1 - .5*.9 = .55.
-            if (enableABS && !_handbrake && brakeTorque > .01f && w.slip < -absDurationFloor)
+            if (enableABS && !_handbrake && brakeTorque > .01f && w.slip < -absThreshold)
             {
-                float lockProgress = Mathf.InverseLerp(absDurationFloor, absDurationFloor + absReleaseRange, -w.slip);
+                float lockProgress = Mathf.InverseLerp(absThreshold, absThreshold + absReleaseRange, -w.slip);
                 tireBrakeTorque *= 1f - Mathf.Clamp01(lockProgress) * absReleaseFraction;
             }
             float totalBrakeTorque = tireBrakeTorque + totalBrake + rollingResistance;
@@ -871,38 +869,38 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
 
             // Blends from a force that simply cancels contact velocity (below .5 m/s) to the slip
             // curve (full by 2.5 m/s). This avoids jitter from the curve at crawling speeds.
-            float brakeBlend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Mathf.Abs(vx) - .5f) / 2f));
-            float reducedInertia = effectiveMass + w.radius * w.radius * w.inverseInertia;
+            float curveBlend = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Mathf.Abs(vx) - .5f) / 2f));
+            float inverseReducedMass = inverseQuarterMass + w.radius * w.radius * w.inverseInertia;
             // Force that would match wheel and ground speed in one substep, allowing for both the
             // chassis quarter-mass and the wheel inertia.
-            float forceSlip = longit / (step * reducedInertia);
-            float forceWheel = -vx / (step * effectiveMass);
+            float forceSlip = longit / (step * inverseReducedMass);
+            float forceWheel = -vx / (step * inverseQuarterMass);
             // Wheel locked by brakes that can hold against drive plus the needed force. In that
             // case the tire is treated as sliding, and omega is pinned to zero below.
-            bool full = Mathf.Abs(omegaB) < .0001f && Mathf.Abs(drive - Mathf.Clamp(forceWheel, -peakForce, peakForce) * w.radius) <= totalBrakeTorque;
-            float forceX = full ? Mathf.Lerp(forceWheel, -peakForce * Magic(vx / Mathf.Max(.75f, Mathf.Abs(vx)), 10f, 1.65f, .97f), brakeBlend) : Mathf.Lerp(forceSlip, peakForce * Magic(w.slip, 10f, 1.65f, .97f), brakeBlend);
-            float xLimit = Mathf.Abs(longit) / (step * reducedInertia);
+            bool locked = Mathf.Abs(omegaB) < .0001f && Mathf.Abs(drive - Mathf.Clamp(forceWheel, -peakForce, peakForce) * w.radius) <= totalBrakeTorque;
+            float forceX = locked ? Mathf.Lerp(forceWheel, -peakForce * Magic(vx / Mathf.Max(.75f, Mathf.Abs(vx)), 10f, 1.65f, .97f), curveBlend) : Mathf.Lerp(forceSlip, peakForce * Magic(w.slip, 10f, 1.65f, .97f), curveBlend);
+            float xLimit = Mathf.Abs(longit) / (step * inverseReducedMass);
             // Longitudinal force may never exceed what would fully cancel the current slip within
             // this substep. This prevents sign flipping.
-            if (!full) forceX = Mathf.Clamp(forceX, -xLimit, xLimit);
-            float forceY = Mathf.Lerp(-vy / (step * effectiveMass), -normalPeakForce * Magic(w.angle / Mathf.Max(.1f, lateralSlipMultiplier), 7f, 1.3f, .9f), brakeBlend);
+            if (!locked) forceX = Mathf.Clamp(forceX, -xLimit, xLimit);
+            float forceY = Mathf.Lerp(-vy / (step * inverseQuarterMass), -lateralPeakForce * Magic(w.angle / Mathf.Max(.1f, lateralSlipMultiplier), 7f, 1.3f, .9f), curveBlend);
             float speedNorm = Mathf.Clamp01(_speed / 33.3333f);
             // Extra lateral damping grows linearly up to 33.3 m/s (120 km/h).
             forceY -= vy * _mass * .25f * Mathf.Max(0f, lateralStabilityAssist) * speedNorm;
-            float yaw = index < 2 ? _wheelbase * .5f : -_wheelbase * .5f;
+            float leverArm = index < 2 ? _wheelbase * .5f : -_wheelbase * .5f;
             // Yaw damping: front wheels push against yaw rate and rear wheels the other way,
             // giving a moment about the centre. It scales with speed.
-            forceY -= Vector3.Dot(_rb.angularVelocity, _up) * Mathf.Max(0f, highSpeedYawDamping) * speedNorm * _mass * yaw / Mathf.Max(.25f, _wheelbase * _wheelbase);
-            float yLimit = Mathf.Abs(vy) / (step * effectiveMass);
+            forceY -= Vector3.Dot(_rb.angularVelocity, _up) * Mathf.Max(0f, highSpeedYawDamping) * speedNorm * _mass * leverArm / Mathf.Max(.25f, _wheelbase * _wheelbase);
+            float yLimit = Mathf.Abs(vy) / (step * inverseQuarterMass);
             forceY = Mathf.Clamp(forceY, -yLimit, yLimit);
             forceX = Mathf.Clamp(forceX, -peakForce, peakForce);
-            forceY = Mathf.Clamp(forceY, -normalPeakForce, normalPeakForce);
+            forceY = Mathf.Clamp(forceY, -lateralPeakForce, lateralPeakForce);
             // Friction ellipse: the combined longitudinal and lateral usage may not exceed 1. When
             // it does, both are scaled down equally.
-            float friction = forceX * forceX / (peakForce * peakForce) + forceY * forceY / (normalPeakForce * normalPeakForce);
+            float friction = forceX * forceX / (peakForce * peakForce) + forceY * forceY / (lateralPeakForce * lateralPeakForce);
             if (friction > 1f) { float shrink = 1f / Mathf.Sqrt(friction); forceX *= shrink; forceY *= shrink; }
-            w.omega = full ? 0f : omegaB - forceX * w.radius * w.inverseInertia * step;
-            vx += forceX * effectiveMass * step; vy += forceY * effectiveMass * step; fx += forceX * step; fy += forceY * step;
+            w.omega = locked ? 0f : omegaB - forceX * w.radius * w.inverseInertia * step;
+            vx += forceX * inverseQuarterMass * step; vy += forceY * inverseQuarterMass * step; fx += forceX * step; fy += forceY * step;
         }
         // Forces were summed as impulses over the substeps, so dividing by dt gives the mean force
         // for the tick.
@@ -982,8 +980,8 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         _ratios[(int)GearState.Forward4] = Mathf.Max(.01f, fourthGearRatio);
         _ratios[(int)GearState.Forward5] = Mathf.Max(.01f, fifthGearRatio);
         _ratios[(int)GearState.Forward6] = Mathf.Max(.01f, sixthGearRatio);
-        _gearLimits[(int)GearState.Reverse] = Mathf.Max(1f, (float)maxReverseSpeed);
-        _gearLimits[(int)GearState.Neutral] = Mathf.Max(1f, (float)maxSpeed);
+        _gearLimits[(int)GearState.Reverse] = Mathf.Max(1f, maxReverseSpeed);
+        _gearLimits[(int)GearState.Neutral] = Mathf.Max(1f, maxSpeed);
         float driveRatio = Mathf.Max(.01f, finalDriveRatio);
         float maximumRPM = Mathf.Max(engineIdleRPM + 1f, engineRedlineRPM);
         for (int gearIndex = (int)GearState.Forward1; gearIndex <= (int)GearState.Forward6; gearIndex++)
@@ -1018,9 +1016,9 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
     {
         int gearIndex = (int)currentGear;
         if (gearIndex < 0 || gearIndex > 7) currentGear = GearState.Neutral;
-        float averageOmega = 0f;
+        float averageWheelRPM = 0f;
         // Mean absolute wheel spin in RPM. Spin direction is ignored.
-        for (int i = 0; i < 4; i++) averageOmega += Mathf.Abs(_wheels[i].omega) * RadiansToRPM * .25f;
+        for (int i = 0; i < 4; i++) averageWheelRPM += Mathf.Abs(_wheels[i].omega) * RadiansToRPM * .25f;
         _shiftCooldownTimer = Mathf.Max(0f, _shiftCooldownTimer - dt);
         if (_raceLocked)
         {
@@ -1046,7 +1044,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
             else if (_driveRequest < 0f && (int)currentGear != 0 && _forwardSpeed < .5f) BeginShift(GearState.Reverse);
         }
         float idle = Mathf.Max(1f, engineIdleRPM), redline = Mathf.Max(idle + 1f, engineRedlineRPM);
-        float wheelEngineRPM = averageOmega * _ratios[(int)currentGear] * Mathf.Max(.01f, finalDriveRatio);
+        float wheelEngineRPM = averageWheelRPM * _ratios[(int)currentGear] * Mathf.Max(.01f, finalDriveRatio);
         if (!_raceLocked && !_shifting && _shiftCooldownTimer <= 0f && useRealisticDrivetrain && useAutoTransmission && (int)currentGear >= 2)
         {
             int current = (int)currentGear;
@@ -1056,7 +1054,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
             if (_pedal > .1f && current < 7 && wheelEngineRPM >= upshift && _speed > 1f) BeginShift((GearState)(current + 1));
             else if (current > 2)
             {
-                float nextRPM = averageOmega * _ratios[current - 1] * Mathf.Max(.01f, finalDriveRatio);
+                float nextRPM = averageWheelRPM * _ratios[current - 1] * Mathf.Max(.01f, finalDriveRatio);
                 // Downshift point less hysteresis, never below idle + 100. For example, max(1000,
                 // 3200 - 150) = 3050.
                 float hysteresisDownshift = Mathf.Max(idle + 100f, downshiftRPM - Mathf.Max(0f, downshiftHysteresisRPM));
@@ -1117,23 +1115,23 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
             else motor = legacyMotor * (useRealisticDrivetrain ? _ratios[gear] : Mathf.Max(.01f, firstGearRatio));
             motor *= Mathf.Max(.01f, finalDriveRatio) * curveMultiplier * Mathf.Max(0f, torqueOutputMultiplier) * _throttle;
 
-            float forwardSlip = 0f, reverseSlip = 0f;
+            float peakSlip = 0f, driveSlip = 0f;
             for (int i = 0; i < 4; i++)
-                if (_wheels[i].grounded) { forwardSlip = Mathf.Max(forwardSlip, Mathf.Abs(_wheels[i].slip)); reverseSlip = Mathf.Max(reverseSlip, gearDirection * _wheels[i].slip); }
+                if (_wheels[i].grounded) { peakSlip = Mathf.Max(peakSlip, Mathf.Abs(_wheels[i].slip)); driveSlip = Mathf.Max(driveSlip, gearDirection * _wheels[i].slip); }
             if (enableTCS)
             {
                 // Extra assist cut starts at .12 slip on any grounded wheel. For example, slip .3
                 // gives a factor of .36, times .45 is about a 16 % cut.
-                motor *= 1f - Mathf.Clamp01(driveStabilityAssist) * Mathf.Clamp01((forwardSlip - .12f) * 2f);
+                motor *= 1f - Mathf.Clamp01(driveStabilityAssist) * Mathf.Clamp01((peakSlip - .12f) * 2f);
                 float tcsThreshold = Mathf.Max(.01f, tcsSlipThreshold);
-                float tcsDurationFloor = Mathf.Max(.05f, tcsThreshold);
+                float tcsReleaseRange = Mathf.Max(.05f, tcsThreshold);
                 // Uses slip in the drive direction only, so braking slip does not trigger TCS. For
                 // example, threshold .16 with slip .24 gives progress .5, so motor is multiplied
                 // by 1 - .5*.85 = .575.
-                float tcsProgress = Mathf.InverseLerp(tcsThreshold, tcsThreshold + tcsDurationFloor, reverseSlip);
+                float tcsProgress = Mathf.InverseLerp(tcsThreshold, tcsThreshold + tcsReleaseRange, driveSlip);
                 motor *= 1f - Mathf.Clamp01(tcsProgress) * Mathf.Clamp01(tcsStrength);
             }
-            float gearLimit = gearDirection < 0f ? Mathf.Max(1f, (float)maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, (float)maxSpeed), useRealisticDrivetrain ? _gearLimits[gear] : Mathf.Max(1f, (float)maxSpeed));
+            float gearLimit = gearDirection < 0f ? Mathf.Max(1f, maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, maxSpeed), useRealisticDrivetrain ? _gearLimits[gear] : Mathf.Max(1f, maxSpeed));
             float limiterStart = gearLimit * Mathf.Clamp(speedLimiterStartPercent, .01f, .99f);
             // Torque fades smoothly from the start percent up to the gear's limit. For example, a
             // 82 km/h limit at 96 % begins cutting at about 78.7 km/h.
@@ -1159,7 +1157,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // in km/h.
         float fade = Mathf.InverseLerp(steeringFadeStartSpeed, Mathf.Max(steeringFadeStartSpeed + .01f, steeringFadeEndSpeed), _speed * 3.6f);
         fade = Mathf.Pow(fade, Mathf.Max(.1f, steeringSpeedDropoff));
-        float maxAngle = Mathf.Min(Mathf.Max(0f, (float)maxSteeringAngle), Mathf.Lerp(lowSpeedSteeringAngle, highSpeedSteeringAngle, fade));
+        float maxAngle = Mathf.Min(Mathf.Max(0f, maxSteeringAngle), Mathf.Lerp(lowSpeedSteeringAngle, highSpeedSteeringAngle, fade));
         float tireLoad = (Mathf.Abs(_wheels[0].forceY) + Mathf.Abs(_wheels[1].forceY)) / Mathf.Max(1f, _mass * 9.81f);
         float steerSpeed = Mathf.Max(.01f, steeringSpeed) * Mathf.Max(.01f, steeringResponseMultiplier) * 8f;
         // When centring with no input, return speed increases with front lateral force in units of
@@ -1167,22 +1165,22 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         if (Mathf.Abs(_steerRequest) < .02f) steerSpeed *= 1f + tireLoad;
         _steer = Mathf.MoveTowards(_steer, _steerRequest, dt * steerSpeed / (1f + fade * .6f));
         float target = _steer * Mathf.Max(0f, maxAngle);
-        float innerAngle = target, outerAngle = target;
+        float leftAngle = target, rightAngle = target;
         if (Mathf.Abs(target) > .01f)
         {
             // Ackermann: turn radius from the mean angle, then separate angles for inner and outer
             // wheels. For example, wheelbase 2.6 and 27 degrees gives a radius of 5.1 m; with
             // track 1.6, inner is 31.2 and outer 23.8, and strength .25 gives 28.1 and 26.2.
-            float a = Mathf.Abs(target), radius = _wheelbase / Mathf.Tan(a * Mathf.Deg2Rad);
+            float angle = Mathf.Abs(target), radius = _wheelbase / Mathf.Tan(angle * Mathf.Deg2Rad);
             float inner = Mathf.Atan(_wheelbase / Mathf.Max(.1f, radius - _track * .5f)) * Mathf.Rad2Deg;
             float outer = Mathf.Atan(_wheelbase / (radius + _track * .5f)) * Mathf.Rad2Deg;
-            inner = Mathf.Lerp(a, inner, Mathf.Clamp01(ackermannStrength));
-            outer = Mathf.Lerp(a, outer, Mathf.Clamp01(ackermannStrength));
+            inner = Mathf.Lerp(angle, inner, Mathf.Clamp01(ackermannStrength));
+            outer = Mathf.Lerp(angle, outer, Mathf.Clamp01(ackermannStrength));
             // A positive angle is a right turn, so front left (wheel 0) becomes the outer wheel.
-            innerAngle = target > 0f ? outer : -inner; outerAngle = target > 0f ? inner : -outer;
+            leftAngle = target > 0f ? outer : -inner; rightAngle = target > 0f ? inner : -outer;
         }
-        _wheels[0].steer = innerAngle;
-        _wheels[1].steer = outerAngle;
+        _wheels[0].steer = leftAngle;
+        _wheels[1].steer = rightAngle;
     }
 
     private void ReadPlayerInputs()
@@ -1306,8 +1304,8 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
 
     private void ApplyPerformanceProfile()
     {
-        bool heavyMarker = aiControlled && optimizeAIPhysics;
-        if (heavyMarker)
+        bool useAIProfile = aiControlled && optimizeAIPhysics;
+        if (useAIProfile)
         {
             int solver = Mathf.Clamp(aiSolverIterations, 1, 8), velocity = Mathf.Clamp(aiSolverVelocityIterations, 1, 8);
             // Solver counts are rewritten only on entering the AI profile or when the value
@@ -1322,13 +1320,13 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
             // Leaving the AI profile restores the Rigidbody settings captured in Awake.
             _rb.solverIterations = _oldSolver; _rb.solverVelocityIterations = _oldVelocitySolver; _rb.interpolation = _oldInterpolation; _rb.collisionDetectionMode = _oldCollisionMode;
         }
-        _aiProfile = heavyMarker;
-        bool wantedShadowing = heavyMarker && aiDisableRendererShadows;
+        _aiProfile = useAIProfile;
+        bool wantShadowsOff = useAIProfile && aiDisableRendererShadows;
         // Renderer shadow modes are touched only when the wanted state changes. Original modes
         // come from _shadowModes.
-        if (wantedShadowing == _shadowsOff) return;
-        for (int i = 0; i < _vehicleRenderers.Length; i++) if (_vehicleRenderers[i]) _vehicleRenderers[i].shadowCastingMode = wantedShadowing ? UnityEngine.Rendering.ShadowCastingMode.Off : _shadowModes[i];
-        _shadowsOff = wantedShadowing;
+        if (wantShadowsOff == _shadowsOff) return;
+        for (int i = 0; i < _vehicleRenderers.Length; i++) if (_vehicleRenderers[i]) _vehicleRenderers[i].shadowCastingMode = wantShadowsOff ? UnityEngine.Rendering.ShadowCastingMode.Off : _shadowModes[i];
+        _shadowsOff = wantShadowsOff;
     }
 
     private void SetupPresentation()
@@ -1618,8 +1616,8 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         }
         if (_countdownStage >= 4) { CancelRaceStartCountdown(); return; }
         if (!_countdownTransform) return;
-        float foregroundDuration = Mathf.Max(.001f, _countdownStage < 3 ? countdownNumberDuration : countdownStartDuration);
-        float progress = Mathf.Clamp01(_countdownElapsed / foregroundDuration);
+        float stageDuration = Mathf.Max(.001f, _countdownStage < 3 ? countdownNumberDuration : countdownStartDuration);
+        float progress = Mathf.Clamp01(_countdownElapsed / stageDuration);
         // Numbers punch up in the first 15 % and then settle to 1. START grows from .5 to the
         // punch scale.
         float scale = _countdownStage == 3 ? Mathf.Lerp(.5f, countdownPunchScale, progress) : progress < .15f ? Mathf.Lerp(countdownStartScale, countdownPunchScale, progress / .15f) : Mathf.Lerp(countdownPunchScale, 1f, (progress - .15f) / .85f);
@@ -1699,8 +1697,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         if (CanPlay(tireScreechSound))
         {
             bool rearSlipping = _handbrake && _speed > 3.3333f && (_wheels[2].grounded || _wheels[3].grounded);
-            bool lateralDrift = isDrifting;
-            bool screeching = lateralDrift || rearSlipping;
+            bool screeching = isDrifting || rearSlipping;
             if (screeching && !tireScreechSound.isPlaying) tireScreechSound.Play();
             else if (!screeching) StopAudio(tireScreechSound);
         }
