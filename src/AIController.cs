@@ -230,7 +230,7 @@ public class AIController : MonoBehaviour
 
         if (aiEnabled && hasLine && !normalAIStarted)
         {
-            bool started = false;
+            bool startLocked = false;
             for (int d = 0; d < drivers.Count; d++)
             {
                 AIDriver driver = drivers[d];
@@ -238,14 +238,14 @@ public class AIController : MonoBehaviour
                 // brakes.
                 if (driver.controller != null && driver.controller.IsRaceStartLocked())
                 {
-                    started = true;
+                    startLocked = true;
                     break;
                 }
             }
 
             if (!launchStarted)
             {
-                if (started)
+                if (startLocked)
                 {
                     for (int d = 0; d < drivers.Count; d++)
                         SetPreLaunchHold(drivers[d]);
@@ -671,8 +671,8 @@ public class AIController : MonoBehaviour
             // This projects a permitted speed at the first corner sample from the target speed and
             // brakingDeceleration, which is floored at 1 m/s². For example, a target of 100 km/h
             // (27.8 m/s), 9.5 m/s² and 25 m gives sqrt(771.6 + 475) = 35.3 m/s, about 127 km/h.
-            float currentMetresPerSecond = driver.targetSpeed / 3.6f;
-            float safeEntrySpeed = Mathf.Sqrt(currentMetresPerSecond * currentMetresPerSecond + 2f * Mathf.Max(1f, brakingDeceleration) * cornerDistance) * 3.6f;
+            float targetMetresPerSecond = driver.targetSpeed / 3.6f;
+            float safeEntrySpeed = Mathf.Sqrt(targetMetresPerSecond * targetMetresPerSecond + 2f * Mathf.Max(1f, brakingDeceleration) * cornerDistance) * 3.6f;
             // Min means the corner projection can only lower the wanted speed change, never raise
             // it.
             speedDifference = Mathf.Min(speedDifference, safeEntrySpeed - currentSpeed);
@@ -681,7 +681,7 @@ public class AIController : MonoBehaviour
         // The deadbands of +1.5 and -1 km/h stop throttle and brake chattering around the target.
         // Full throttle is reached 32 km/h below target, so 16 km/h below gives 0.5 before
         // accelerationStrength.
-        float gap = speedDifference > 1.5f ? Mathf.Clamp01(speedDifference / 32f) * accelerationStrength : 0f;
+        float throttle = speedDifference > 1.5f ? Mathf.Clamp01(speedDifference / 32f) * accelerationStrength : 0f;
         float brake = speedDifference < -1f ? Mathf.Clamp01(-speedDifference / 26f) * brakingStrength : 0f;
 
         // Above 85 km/h, steering harder than 0.62 adds up to 0.45 brake at full lock, scaled by
@@ -689,7 +689,7 @@ public class AIController : MonoBehaviour
         if (currentSpeed > 85f && Mathf.Abs(driver.targetSteering) > 0.62f)
             brake = Mathf.Max(brake, Mathf.InverseLerp(0.62f, 1f, Mathf.Abs(driver.targetSteering)) * 0.45f * cornerBrakingStrength);
 
-        driver.targetThrottle = Mathf.Clamp01(gap);
+        driver.targetThrottle = Mathf.Clamp01(throttle);
         driver.targetBrake = Mathf.Clamp01(Mathf.Max(brake, extraBrake));
 
         // Throttle and brake are not commanded together once braking is meaningful.
@@ -883,7 +883,7 @@ public class AIController : MonoBehaviour
 
         for (int i = 1; i <= samples; i++)
         {
-            int index = GetIndexAhead(startIndex, distance * i / (float)samples);
+            int index = GetIndexAhead(startIndex, distance * i / samples);
             maxSeverity = Mathf.Max(maxSeverity, cornerSeverity[index]);
         }
 

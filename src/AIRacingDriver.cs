@@ -176,7 +176,7 @@ public class AIRacingDriver : MonoBehaviour
         float currentSpeed =
             rb.linearVelocity.magnitude * 3.6f;
 
-        float optionalCornerAmount = 0f;
+        float maxCurvature = 0f;
 
         // Several distances are sampled, so the sharpest corner within reach sets the speed,
         // whether it is near or far.
@@ -193,15 +193,15 @@ public class AIRacingDriver : MonoBehaviour
             int cornerIndex =
                 track.GetPointAhead(currentIndex, look);
 
-            optionalCornerAmount = Mathf.Max(
-                optionalCornerAmount,
+            maxCurvature = Mathf.Max(
+                maxCurvature,
                 track.GetCurvature(cornerIndex, 6)
             );
         }
 
         // Maps degrees per metre to 0–1: 0.02 becomes 0.48, and 0.042 or more saturates.
         float cornerAmount =
-            Mathf.Clamp01(optionalCornerAmount * 24f);
+            Mathf.Clamp01(maxCurvature * 24f);
 
         targetSpeed = Mathf.Lerp(
             targetTopSpeed,
