@@ -254,8 +254,8 @@ internal sealed class GarleZaPerformanceRuntime : MonoBehaviour
 
             // The static track layer culls at 1400 or at 95% of the far plane, whichever is
             // nearer, so it goes before the far plane clips it.
-            if (distances.Length > 8)
-                distances[8] = Mathf.Min(CameraCullDistance, cam.farClipPlane * 0.95f);
+            if (distances.Length > StaticTrackLayer)
+                distances[StaticTrackLayer] = Mathf.Min(CameraCullDistance, cam.farClipPlane * 0.95f);
 
             // Layer 1 culls at the same 250 used for physics interpolation.
             if (distances.Length > 1)
