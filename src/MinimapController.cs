@@ -311,8 +311,7 @@ public class MinimapController : MonoBehaviour
             if (child == null || child == playerMarker || child.GetComponent<Image>() == null)
                 continue;
 
-            var rect = child.rect;
-            var size = rect.size;
+            var size = child.rect.size;
 
             // The generated PNG is normally stretched to fill the map, so do not treat the very large
             // background Image as a car marker. Use only small marker-sized UI children.
