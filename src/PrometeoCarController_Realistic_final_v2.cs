@@ -806,7 +806,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         // Reverse gear, or rolling backwards faster than .5 m/s, uses the reverse limit. Otherwise
         // the lower of maxSpeed and this gear's top speed applies, or maxSpeed alone without the
         // realistic drivetrain, as for the drive torque.
-        float legalSpeed = (int)currentGear == 0 || _forwardSpeed < -.5f ? Mathf.Max(1f, maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, maxSpeed), useRealisticDrivetrain ? _gearLimits[(int)currentGear] : Mathf.Max(1f, maxSpeed));
+        float legalSpeed = currentGear == GearState.Reverse || _forwardSpeed < -.5f ? Mathf.Max(1f, maxReverseSpeed) : Mathf.Min(Mathf.Max(1f, maxSpeed), useRealisticDrivetrain ? _gearLimits[(int)currentGear] : Mathf.Max(1f, maxSpeed));
         float limiterExcess = Mathf.Max(0f, Mathf.Abs(_forwardSpeed) - legalSpeed / 3.6f);
         // A speed limiter beyond the legal speed acts as extra brake torque, proportional to the
         // excess in m/s.
@@ -1015,7 +1015,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
     private void UpdateTransmission(float dt)
     {
         int gearIndex = (int)currentGear;
-        if (gearIndex < 0 || gearIndex > 7) currentGear = GearState.Neutral;
+        if (gearIndex < 0 || gearIndex > (int)GearState.Forward6) currentGear = GearState.Neutral;
         float averageWheelRPM = 0f;
         // Mean absolute wheel spin in RPM. Spin direction is ignored.
         for (int i = 0; i < 4; i++) averageWheelRPM += Mathf.Abs(_wheels[i].omega) * RadiansToRPM * .25f;
@@ -1040,19 +1040,19 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         {
             // Engages first gear from neutral or reverse unless the car is still rolling back
             // faster than .5 m/s. Reverse is engaged only below .5 m/s forward.
-            if (_driveRequest > 0f && (int)currentGear < 2 && _forwardSpeed > -.5f) BeginShift(GearState.Forward1);
-            else if (_driveRequest < 0f && (int)currentGear != 0 && _forwardSpeed < .5f) BeginShift(GearState.Reverse);
+            if (_driveRequest > 0f && currentGear < GearState.Forward1 && _forwardSpeed > -.5f) BeginShift(GearState.Forward1);
+            else if (_driveRequest < 0f && currentGear != GearState.Reverse && _forwardSpeed < .5f) BeginShift(GearState.Reverse);
         }
         float idle = Mathf.Max(1f, engineIdleRPM), redline = Mathf.Max(idle + 1f, engineRedlineRPM);
         float wheelEngineRPM = averageWheelRPM * _ratios[(int)currentGear] * Mathf.Max(.01f, finalDriveRatio);
-        if (!_raceLocked && !_shifting && _shiftCooldownTimer <= 0f && useRealisticDrivetrain && useAutoTransmission && (int)currentGear >= 2)
+        if (!_raceLocked && !_shifting && _shiftCooldownTimer <= 0f && useRealisticDrivetrain && useAutoTransmission && currentGear >= GearState.Forward1)
         {
             int current = (int)currentGear;
             float upshift = redline * Mathf.Clamp(upshiftRPMPercent, .5f, .99f);
             // Upshifts need some throttle, some motion and RPM at the upshift point. For example,
             // 7000 * .9 = 6300.
-            if (_pedal > .1f && current < 7 && wheelEngineRPM >= upshift && _speed > 1f) BeginShift((GearState)(current + 1));
-            else if (current > 2)
+            if (_pedal > .1f && current < (int)GearState.Forward6 && wheelEngineRPM >= upshift && _speed > 1f) BeginShift((GearState)(current + 1));
+            else if (current > (int)GearState.Forward1)
             {
                 float nextRPM = averageWheelRPM * _ratios[current - 1] * Mathf.Max(.01f, finalDriveRatio);
                 // Downshift point less hysteresis, never below idle + 100. For example, max(1000,
@@ -1092,7 +1092,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
     {
         if (_shifting || currentGear == gear || _shiftCooldownTimer > 0f) return;
         // Only forward-to-forward downshifts trigger the pop.
-        if ((int)currentGear >= 2 && (int)gear >= 2 && (int)gear < (int)currentGear) PlayBackfire();
+        if (currentGear >= GearState.Forward1 && gear >= GearState.Forward1 && gear < currentGear) PlayBackfire();
         _targetGear = gear;
         _shifting = true;
         _shiftTimer = Mathf.Max(.01f, shiftDelay);
@@ -1104,14 +1104,14 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
         int gear = (int)currentGear;
         // Sign of drive for the current gear: -1 in reverse, 0 in neutral, +1 forward. Torque is
         // produced only when the request matches it.
-        float gearDirection = (int)currentGear == 0 ? -1f : (int)currentGear >= 2 ? 1f : 0f;
+        float gearDirection = currentGear == GearState.Reverse ? -1f : currentGear >= GearState.Forward1 ? 1f : 0f;
         if (_pedal > .001f && _driveRequest * gearDirection > 0f && _driveRequest * _forwardSpeed >= -.5f && gearDirection != 0f)
         {
             float idle = Mathf.Max(1f, engineIdleRPM), redline = Mathf.Max(engineIdleRPM + 1f, engineRedlineRPM);
             float rpmNormalized = Mathf.InverseLerp(idle, redline, _engineRPM);
             float curveMultiplier = motorTorqueCurve == null ? 1f : Mathf.Max(0f, motorTorqueCurve.Evaluate(rpmNormalized));
             float legacyMotor = Mathf.Max(0f, accelerationMultiplier) * 5f;
-            if (useRealisticDrivetrain && usePerGearPerformanceOverrides && gear >= 2) motor = _gearTorques[gear] * Mathf.Max(0f, accelerationMultiplier) * .01f;
+            if (useRealisticDrivetrain && usePerGearPerformanceOverrides && gear >= (int)GearState.Forward1) motor = _gearTorques[gear] * Mathf.Max(0f, accelerationMultiplier) * .01f;
             else motor = legacyMotor * (useRealisticDrivetrain ? _ratios[gear] : Mathf.Max(.01f, firstGearRatio));
             motor *= Mathf.Max(.01f, finalDriveRatio) * curveMultiplier * Mathf.Max(0f, torqueOutputMultiplier) * _throttle;
 
@@ -1710,7 +1710,7 @@ public class PrometeoCarController_Realistic_final_v2 : MonoBehaviour
     {
         // A pop fires when throttle drops from above .25 to .05 or less in a forward gear at or
         // above the lift RPM.
-        if (_oldThrottle > .25f && _latestForward <= .05f && !_raceLocked && (int)currentGear >= 2 && _engineRPM >= exhaustBackfireLiftRPM) PlayBackfire();
+        if (_oldThrottle > .25f && _latestForward <= .05f && !_raceLocked && currentGear >= GearState.Forward1 && _engineRPM >= exhaustBackfireLiftRPM) PlayBackfire();
         _oldThrottle = _latestForward;
     }
 
