@@ -147,7 +147,7 @@ public class AutoWheelColliderGenerator : MonoBehaviour
         MeshFilter[] meshFilters = wheelRoot.GetComponentsInChildren<MeshFilter>(true);
         SkinnedMeshRenderer[] skinnedRenderers = wheelRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true);
 
-        List<Vector3> worldVertices = new List<Vector3>();
+        List<Vector3> wheelVertices = new List<Vector3>();
 
         foreach (MeshFilter meshFilter in meshFilters)
         {
@@ -161,7 +161,7 @@ public class AutoWheelColliderGenerator : MonoBehaviour
 
             for (int i = 0; i < vertices.Length; i++)
             {
-                worldVertices.Add(matrix.MultiplyPoint3x4(vertices[i]));
+                wheelVertices.Add(matrix.MultiplyPoint3x4(vertices[i]));
             }
         }
 
@@ -180,7 +180,7 @@ public class AutoWheelColliderGenerator : MonoBehaviour
 
             for (int i = 0; i < vertices.Length; i++)
             {
-                worldVertices.Add(matrix.MultiplyPoint3x4(vertices[i]));
+                wheelVertices.Add(matrix.MultiplyPoint3x4(vertices[i]));
             }
 
             Destroy(bakedMesh);
@@ -188,7 +188,7 @@ public class AutoWheelColliderGenerator : MonoBehaviour
 
         // With no readable vertices, renderer bounds are used and the radius is half their largest
         // size. With no renderers at all, a 0.35 m radius is used at the wheel pivot.
-        if (worldVertices.Count == 0)
+        if (wheelVertices.Count == 0)
         {
             Renderer[] renderers = wheelRoot.GetComponentsInChildren<Renderer>(true);
 
@@ -219,17 +219,17 @@ public class AutoWheelColliderGenerator : MonoBehaviour
         // its axle as the thinnest axis.
         if (useCarLocalSpace)
         {
-            for (int i = 0; i < worldVertices.Count; i++)
-                worldVertices[i] = carRoot.InverseTransformPoint(worldVertices[i]);
+            for (int i = 0; i < wheelVertices.Count; i++)
+                wheelVertices[i] = carRoot.InverseTransformPoint(wheelVertices[i]);
         }
 
         // The bounds start at the first vertex, not at the default zero box, so the origin is not
         // pulled into the bounds.
-        Bounds bounds = new Bounds(worldVertices[0], Vector3.zero);
+        Bounds bounds = new Bounds(wheelVertices[0], Vector3.zero);
 
-        for (int i = 1; i < worldVertices.Count; i++)
+        for (int i = 1; i < wheelVertices.Count; i++)
         {
-            bounds.Encapsulate(worldVertices[i]);
+            bounds.Encapsulate(wheelVertices[i]);
         }
 
         Vector3 size = bounds.size;
