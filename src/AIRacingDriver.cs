@@ -150,10 +150,24 @@ public class AIRacingDriver : MonoBehaviour
             (pathSteering * 0.85f + angleSteering * 0.7f) *
             steeringSensitivity;
 
+        // Far from the line, steering is boosted to rejoin it; the clamp below still caps it at
+        // ±1.
+        if (DistanceFromLine() > recoveryDistance)
+            targetSteering *= 1.5f;
+
+        targetSteering =
+            Mathf.Clamp(targetSteering, -1f, 1f);
+    }
+
+    /// <summary>
+    /// Horizontal distance from the car to the line's closest point, at that point's height.
+    /// </summary>
+    private float DistanceFromLine()
+    {
         Vector3 closestPoint =
             track.GetPoint(currentIndex);
 
-        float distanceFromLine = Vector3.Distance(
+        return Vector3.Distance(
             new Vector3(
                 transform.position.x,
                 closestPoint.y,
@@ -161,14 +175,6 @@ public class AIRacingDriver : MonoBehaviour
             ),
             closestPoint
         );
-
-        // Far from the line, steering is boosted to rejoin it; the clamp below still caps it at
-        // ±1.
-        if (distanceFromLine > recoveryDistance)
-            targetSteering *= 1.5f;
-
-        targetSteering =
-            Mathf.Clamp(targetSteering, -1f, 1f);
     }
 
     private void CalculateSpeedAndPedals()
@@ -216,19 +222,7 @@ public class AIRacingDriver : MonoBehaviour
             cornerAmount * 0.55f
         );
 
-        Vector3 closestPoint =
-            track.GetPoint(currentIndex);
-
-        float distanceFromLine = Vector3.Distance(
-            new Vector3(
-                transform.position.x,
-                closestPoint.y,
-                transform.position.z
-            ),
-            closestPoint
-        );
-
-        if (distanceFromLine > recoveryDistance)
+        if (DistanceFromLine() > recoveryDistance)
             targetSpeed = Mathf.Min(
                 targetSpeed,
                 recoverySpeed
